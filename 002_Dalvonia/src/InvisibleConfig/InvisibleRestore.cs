@@ -1,0 +1,10 @@
+namespace Dalvonia.InvisibleConfig
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class InvisibleRestore
+    {
+        
+    }
+}
