@@ -1,9 +1,13 @@
 using System;
+using System.IO;
+using Dalvonia.InvisibleConfig;
+using DalvoniaSharedLib;
 
 namespace Dalvonia
 {
     /// <summary>
-    /// The client's start: parses its command line with Arguments and runs one unattended command.
+    /// The client's start: parses its command line with Arguments and runs one unattended command
+    /// on the request XML in the file the command names.
     /// </summary>
     public class Program
     {
@@ -25,8 +29,52 @@ namespace Dalvonia
 
         static int nRunCommand(Arguments oArgs)
         {
+            if (oArgs["datapath"] != null)
+            {
+                Settings.SetDataPath(oArgs.GetValue("datapath"));
+            }
+            bool bResult;
+            bool bNeedRestart;
+            bool bRunNow;
+            if (oArgs["settings"] != null)
+            {
+                bResult = new InvisibleSettings().ApplySettings(sReadRequest(oArgs, "settings"), out bNeedRestart, out bRunNow);
+                Console.WriteLine("result={0} needRestart={1} shouldRunNow={2}", bResult, bNeedRestart, bRunNow);
+                return nRunNowIfAsked(bResult, bRunNow);
+            }
+            if (oArgs["filters"] != null)
+            {
+                bResult = new InvisibleFilters().ApplyFilters(sReadRequest(oArgs, "filters"), out bNeedRestart, out bRunNow);
+                Console.WriteLine("result={0} needRestart={1} shouldRunNow={2}", bResult, bNeedRestart, bRunNow);
+                return nRunNowIfAsked(bResult, bRunNow);
+            }
+            if (oArgs["data"] != null)
+            {
+                bResult = new InvisibleDataSelection().ApplySelections(sReadRequest(oArgs, "data"), out bRunNow);
+                Console.WriteLine("result={0} forceRunNow={1}", bResult, bRunNow);
+                return nRunNowIfAsked(bResult, bRunNow);
+            }
             Console.WriteLine(sUsage);
             return 2;
+        }
+
+        static string sReadRequest(Arguments oArgs, string sCommand)
+        {
+            string sFile = oArgs.GetValue(sCommand);
+            if (!File.Exists(sFile))
+            {
+                throw new FileNotFoundException("Request file not found: " + sFile);
+            }
+            return File.ReadAllText(sFile);
+        }
+
+        static int nRunNowIfAsked(bool bResult, bool bRunNow)
+        {
+            if (bRunNow)
+            {
+                Console.WriteLine("backup requested");
+            }
+            return bResult ? 0 : 1;
         }
     }
 }

@@ -425,7 +425,7 @@ namespace Dalvonia.InvisibleConfig
 
         private void FilterColdStorage()
         {
-            ColdPaths.RemoveAll(x=> InstantPaths.Exists(y => y.Equals(x)));
+            ColdPaths.RemoveAll(x=> InstantPaths.Exists(y => string.Compare(y.Path, x.Path, StringComparison.OrdinalIgnoreCase) == 0 && y.IsFolder == x.IsFolder));
         }
 
         /// <summary>

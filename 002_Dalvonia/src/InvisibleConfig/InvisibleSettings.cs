@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Security.Principal;
 using DalvoniaSharedLib;
 using Dalvonia.CommonTypes;
 using System.Xml;

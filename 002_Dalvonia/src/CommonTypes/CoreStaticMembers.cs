@@ -1,0 +1,11 @@
+namespace Dalvonia.CommonTypes
+{
+    /// <summary>
+    /// Process-wide objects of the client's core.
+    /// </summary>
+    public static class CoreStaticMembers
+    {
+        public static Logger ologger = new Logger();
+        public static CoreSettings oSettings = new CoreSettings();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalvonia.CommonTypes
+{
+    public class LoggerSettings
+    {
+        public bool LoggingEnabled { get; set; }
+    }
+}

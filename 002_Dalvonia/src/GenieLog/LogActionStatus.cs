@@ -1,0 +1,12 @@
+namespace GenieLog
+{
+    public enum LogActionStatus
+    {
+        Start,
+        Complete,
+        Fail,
+        Error,
+        ActionFailure,
+        WARNING
+    }
+}

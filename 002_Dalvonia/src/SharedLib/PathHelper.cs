@@ -1,0 +1,20 @@
+using System;
+using System.IO;
+
+namespace DalvoniaSharedLib
+{
+    public static class PathHelper
+    {
+        /// <summary>
+        /// Adds a trailing directory separator when the path has none.
+        /// </summary>
+        public static string AddBS(string sPath)
+        {
+            if (String.IsNullOrEmpty(sPath) || sPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || sPath.EndsWith("\\"))
+            {
+                return sPath;
+            }
+            return sPath + Path.DirectorySeparatorChar;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace DalvoniaSharedLib
+{
+    public static class Platform
+    {
+        /// <summary>
+        /// A 64-bit hash of a path, the same for every casing of it: the first eight bytes of the
+        /// MD5 of its lower-case UTF-8 text.
+        /// </summary>
+        public static ulong ComputeHash(string sText)
+        {
+            using (MD5 oMd5 = MD5.Create())
+            {
+                byte[] arrHash = oMd5.ComputeHash(Encoding.UTF8.GetBytes((sText ?? "").ToLowerInvariant()));
+                return BitConverter.ToUInt64(arrHash, 0);
+            }
+        }
+    }
+}
