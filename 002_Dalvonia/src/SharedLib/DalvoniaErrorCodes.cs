@@ -35,6 +35,7 @@ namespace DalvoniaSharedLib
         MachineIsNotActivated = 117,
         VerifyActivationFailed = 118,
         WrongEmailOrPassword = 119,
-        PathNotFound = 120
+        PathNotFound = 120,
+        FileAlreadyRestored = 121
     }
 }

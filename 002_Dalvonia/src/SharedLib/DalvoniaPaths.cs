@@ -37,6 +37,7 @@ namespace DalvoniaSharedLib
         public string InvisibleClientDataSelectionPath { get { return sUnder("Invisible", "DataSelection.xml"); } }
         public string CESTempFolder { get { return sUnder("CESTemp"); } }
         public string DeDupTempFolderPath { get { return sUnder("DeDupTemp"); } }
+        public string SnapshotDBPath { get { return sUnder("RestoreSnapshot.db"); } }
         public string ServerActivationLockPath { get { return sUnder("ServerActivation.lock"); } }
     }
 }

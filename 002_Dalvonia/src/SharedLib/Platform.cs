@@ -18,5 +18,14 @@ namespace DalvoniaSharedLib
                 return BitConverter.ToUInt64(arrHash, 0);
             }
         }
+
+        /// <summary>
+        /// The hash the online service indexes a backed-up path by: the path with forward slashes
+        /// and no drive colon, as the caller gives it, without a trailing slash.
+        /// </summary>
+        public static ulong ComputeHashEx(string sPath)
+        {
+            return ComputeHash((sPath ?? "").TrimEnd('/'));
+        }
     }
 }
