@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Dalvonia.BackupManager;
 using Dalvonia.InvisibleConfig;
 using DalvoniaSharedLib;
 
@@ -53,6 +54,12 @@ namespace Dalvonia
                 bResult = new InvisibleDataSelection().ApplySelections(sReadRequest(oArgs, "data"), out bRunNow);
                 Console.WriteLine("result={0} forceRunNow={1}", bResult, bRunNow);
                 return nRunNowIfAsked(bResult, bRunNow);
+            }
+            if (oArgs["listpending"] != null)
+            {
+                InvisibleListPendingFiles.ListResponse oResponse = new InvisibleListPendingFiles(new DalvoniaBackupManager()).ListFiles(sReadRequest(oArgs, "listpending"));
+                Console.WriteLine(oResponse.ItemsXML);
+                return 0;
             }
             Console.WriteLine(sUsage);
             return 2;

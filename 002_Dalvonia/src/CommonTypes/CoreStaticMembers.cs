@@ -7,5 +7,6 @@ namespace Dalvonia.CommonTypes
     {
         public static Logger ologger = new Logger();
         public static CoreSettings oSettings = new CoreSettings();
+        public static Dalvonia.Versioning.VersioningManager oVersioningManager = new Dalvonia.Versioning.VersioningManager();
     }
 }

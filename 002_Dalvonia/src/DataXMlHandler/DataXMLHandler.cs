@@ -2,18 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.IO;
-using System.Management;
-using Dalvonia.BackupManager;
-using Dalvonia.SharedLib;
 using Dalvonia.CommonTypes;
 using Dalvonia.Versioning;
-using Dalvonia.CommonControllers;
-using Settings;
-using Dalvonia.WrapperFunctions;
-using Dalvonia.ApplicationRestart;
-using OnlineManager;
-using Dalvonia.EncryptionModule;
-using Norrero;
 using DalvoniaDataManager;
 using DalvoniaSharedLib;
 using Scanner;
@@ -27,7 +17,7 @@ namespace Dalvonia.DataXMlHandler
         public Dictionary<string, SearchDir> m_searchDirectories;
         private List<string> m_globallyExcludedExt;
         private Dalvonia.BackupManager.BackupList m_pBackupList;
-        private Settings.Settings oSettings;
+        private Settings oSettings;
 
         public List<string> DicSharingViolationExtensions = new List<string>();
         public List<string> SharingViolationPaths = new List<string>();
@@ -50,7 +40,7 @@ namespace Dalvonia.DataXMlHandler
             m_pBackupList = bl;
             DicFilesTypesExtensions = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
             DicStreamRulesExtensions = new Dictionary<FilesExtensionsTypes, FilesExtensions>();
-            oSettings = Settings.Settings.GetInstance();
+            oSettings = Settings.GetInstance();
         }
 
         public void vReadExtenstionsFromDataXML()
@@ -235,7 +225,7 @@ namespace Dalvonia.DataXMlHandler
         public bool isGenerateThumbExtension(string extension)
         {
             // In intelligent mode thumbnails are never generated, whatever the rules say.
-            if (Settings.Settings.GetInstance().IsIntelli())
+            if (Settings.GetInstance().IsIntelli())
                 return false;
             string e = extension.TrimStart(new char[] { '.' }).ToLower();
             if (string.IsNullOrEmpty(e))
@@ -736,8 +726,8 @@ namespace Dalvonia.DataXMlHandler
 
                 string path = oSettings._Configurations.CacheFolder; ;
                 // Drops the last path part so the cache folder's parent is excluded. For example
-                // "D:\x\cache" gives "D:\x". A path with no backslash throws here.
-                path = path.Remove(path.LastIndexOf("\\"));
+                // "/x/cache" gives "/x".
+                path = path.Remove(path.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
                 AERule.Path = path;
                 AERule.IncludeSubDir = true;
                 AERule.RuleType = Scanner.ExcludeRule.Exclude;
@@ -810,7 +800,7 @@ namespace Dalvonia.DataXMlHandler
                 // The excluded path list is created before the global rules are added to it.
                 so.CreateExcludedPathsList();
                 so.AddGlobalRules(_autoExcludeAndFiltersPaths);
-                so.m_bAllowNonLocalDrives = Settings.Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
+                so.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
 
                 // Locations are gathered here and handled after the merge loop, so an include-all
                 // rule wins whatever order the rules come in.

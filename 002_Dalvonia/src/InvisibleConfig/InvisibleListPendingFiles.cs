@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Xml;
 using DalvoniaSharedLib;
 using Dalvonia.BackupManager;
-using System.IO;
 
 namespace Dalvonia.InvisibleConfig
 {
