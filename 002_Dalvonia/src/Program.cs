@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Dalvonia.BackupManager;
 using Dalvonia.InvisibleConfig;
 using DalvoniaSharedLib;
 
@@ -54,6 +55,10 @@ namespace Dalvonia
                 Console.WriteLine("result={0} forceRunNow={1}", bResult, bRunNow);
                 return nRunNowIfAsked(bResult, bRunNow);
             }
+            if (oArgs["backup"] != null)
+            {
+                return new DalvoniaBackupManager().nRunBackup();
+            }
             Console.WriteLine(sUsage);
             return 2;
         }
@@ -68,13 +73,18 @@ namespace Dalvonia
             return File.ReadAllText(sFile);
         }
 
+        /// <summary>
+        /// Runs the backup at once (as -backup) when the handler asked for it; the exit code is 1
+        /// when the handler failed, else the backup's.
+        /// </summary>
         static int nRunNowIfAsked(bool bResult, bool bRunNow)
         {
+            int nBackupResult = 0;
             if (bRunNow)
             {
-                Console.WriteLine("backup requested");
+                nBackupResult = new DalvoniaBackupManager().nRunBackup();
             }
-            return bResult ? 0 : 1;
+            return bResult ? nBackupResult : 1;
         }
     }
 }

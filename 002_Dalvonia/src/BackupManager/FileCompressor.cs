@@ -1170,10 +1170,7 @@ namespace Dalvonia.BackupManager
                             {
                                 oLocalHeader.EncryptionMethod = Xceed.Zip.EncryptionMethod.Aes256;
 
-                                if (bZipEncrypt)
-                                {
-                                    oLocalHeader.EncryptionPassword = bZipEncrypt ? Settings.GetInstance()._OnlineSettings.EncryptionPassword : sEncryptionPassWord;
-                                }
+                                oLocalHeader.EncryptionPassword = bZipEncrypt ? Settings.GetInstance()._OnlineSettings.EncryptionPassword : sEncryptionPassWord;
                             }
                             ZipWriter = new Xceed.Zip.ReaderWriter.ZipWriter(fsOutput, true);
                             ZipWriter.DefaultPasswordTextEncoding = System.Text.Encoding.UTF8; // fix accented chars issue

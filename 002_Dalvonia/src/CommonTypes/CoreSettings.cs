@@ -27,5 +27,22 @@ namespace Dalvonia.CommonTypes
         {
             get { return Path.Combine(Settings.sProgramFolder, "SmartSelections.xml"); }
         }
+
+        /// <summary>
+        /// AppConfig:CPUMode (NormalMode or TurboMode); NormalMode when it is missing or unknown.
+        /// </summary>
+        public eunmCPUMode CPUMode
+        {
+            get
+            {
+                string sMode = Settings.GetInstance().sGetAppConfig("AppConfig:CPUMode");
+                eunmCPUMode eMode;
+                if (!System.String.IsNullOrEmpty(sMode) && System.Enum.TryParse(sMode, true, out eMode))
+                {
+                    return eMode;
+                }
+                return eunmCPUMode.NormalMode;
+            }
+        }
     }
 }

@@ -7,5 +7,7 @@ namespace Dalvonia.CommonTypes
     {
         public static Logger ologger = new Logger();
         public static CoreSettings oSettings = new CoreSettings();
+        public static CommonSettings oCommonSettings = new CommonSettings();
+        public static CSHandler oCSHandler = new CSHandler();
     }
 }

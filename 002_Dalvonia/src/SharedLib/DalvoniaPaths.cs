@@ -37,6 +37,8 @@ namespace DalvoniaSharedLib
         public string InvisibleClientDataSelectionPath { get { return sUnder("Invisible", "DataSelection.xml"); } }
         public string CESTempFolder { get { return sUnder("CESTemp"); } }
         public string DeDupTempFolderPath { get { return sUnder("DeDupTemp"); } }
+        public string CESSequencePath { get { return sUnder("CES", "Sequence.txt"); } }
+        public string CESMetaDataPath { get { return sUnder("CES", "MetaData.xml"); } }
         public string ServerActivationLockPath { get { return sUnder("ServerActivation.lock"); } }
     }
 }

@@ -28,6 +28,10 @@ namespace DalvoniaSharedLib
         /// </summary>
         public string OCRExtensionList { get; set; }
         public bool AllowNonLocalDrivesBackup { get; set; }
+        /// <summary>
+        /// The account's cold storage capacity in bytes; 0 when the plan has none.
+        /// </summary>
+        public ulong ColdStorageCapacity { get; set; }
 
         public IEnumerable<string> OCRExtensions
         {

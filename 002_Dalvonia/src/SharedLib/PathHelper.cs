@@ -16,5 +16,14 @@ namespace DalvoniaSharedLib
             }
             return sPath + Path.DirectorySeparatorChar;
         }
+
+        /// <summary>
+        /// The absolute path the file is stored under, e.g. "C:\Docs\a.txt" or "/home/u/a.txt",
+        /// relative parts resolved against the current folder.
+        /// </summary>
+        public static string GetWindowsPhysicalPath(string sPath)
+        {
+            return Path.GetFullPath(sPath);
+        }
     }
 }

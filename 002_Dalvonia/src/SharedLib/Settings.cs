@@ -35,6 +35,7 @@ namespace DalvoniaSharedLib
         public DalvoniaPaths _DalvoniaPaths { get; private set; }
         public Configurations _Configurations { get; private set; }
         public OnlineSettings _OnlineSettings { get; private set; }
+        public DalvoniaCESConfig _DalvoniaCESConfig { get; private set; }
         public BrandingVars _brandingVars { get; private set; }
         public List<string> lstRWAImagesExtensions = new List<string>();
         public string _SK { get; private set; }
@@ -89,6 +90,9 @@ namespace DalvoniaSharedLib
             }
             _OnlineSettings = new OnlineSettings();
             Configurations.vLoadProperties(_OnlineSettings, xDocLocal.SelectSingleNode("Settings/OnlineSettings"));
+            _DalvoniaCESConfig = new DalvoniaCESConfig();
+            Configurations.vLoadProperties(_DalvoniaCESConfig, xDocInternal.SelectSingleNode("Settings/CESConfig"));
+            Configurations.vLoadProperties(_DalvoniaCESConfig, xDocLocal.SelectSingleNode("Settings/CESConfig"));
             _brandingVars = new BrandingVars
             {
                 IsBranded = sGetAppConfig("AppConfig:IsBranded") == "1",
@@ -197,6 +201,24 @@ namespace DalvoniaSharedLib
         public bool IsSystemBackup()
         {
             return sGetAppConfig("AppConfig:SystemBackup") == "1";
+        }
+
+        /// <summary>
+        /// True when a file of this size gets thumbnails: it is at least AppConfig:ThumbnailMinFileSize
+        /// bytes. Smaller pictures are simply zipped.
+        /// </summary>
+        public static bool NeedGenerateThumb(long lFileLength)
+        {
+            return lFileLength >= Convert.ToInt64(GetInstance().sGetAppConfig("AppConfig:ThumbnailMinFileSize"));
+        }
+
+        /// <summary>
+        /// A file the data selection puts in cold storage goes there only when the account has cold
+        /// storage capacity.
+        /// </summary>
+        public static bool ValidateColdStorageitem(bool bIsColdStorage)
+        {
+            return bIsColdStorage && GetInstance()._OnlineSettings.ColdStorageCapacity > 0;
         }
 
         public bool IsIntelli()

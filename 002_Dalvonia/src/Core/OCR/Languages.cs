@@ -1,0 +1,36 @@
+using System;
+using DalvoniaSharedLib;
+
+namespace Core.OCR
+{
+    /// <summary>
+    /// The languages OCR reads; the language used is AppConfig:OCRLanguage.
+    /// </summary>
+    public class Languages
+    {
+        public enum LanguagesEnum
+        {
+            English = 0,
+            French = 1,
+            German = 2,
+            Spanish = 3,
+            Italian = 4,
+            Portuguese = 5,
+            Dutch = 6
+        }
+
+        /// <summary>
+        /// The configured OCR language; English when the setting is missing or unknown.
+        /// </summary>
+        public static LanguagesEnum eConfiguredLanguage()
+        {
+            string sLanguage = Settings.GetInstance().sGetAppConfig("AppConfig:OCRLanguage");
+            LanguagesEnum eLanguage;
+            if (!String.IsNullOrEmpty(sLanguage) && Enum.TryParse(sLanguage, true, out eLanguage))
+            {
+                return eLanguage;
+            }
+            return LanguagesEnum.English;
+        }
+    }
+}
