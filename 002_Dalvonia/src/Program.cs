@@ -61,6 +61,10 @@ namespace Dalvonia
                 Console.WriteLine(oResponse.ItemsXML);
                 return 0;
             }
+            if (oArgs["backup"] != null)
+            {
+                return new DalvoniaBackupManager().nRunBackup();
+            }
             Console.WriteLine(sUsage);
             return 2;
         }
@@ -75,13 +79,18 @@ namespace Dalvonia
             return File.ReadAllText(sFile);
         }
 
+        /// <summary>
+        /// Runs the backup at once (as -backup) when the handler asked for it; the exit code is 1
+        /// when the handler failed, else the backup's.
+        /// </summary>
         static int nRunNowIfAsked(bool bResult, bool bRunNow)
         {
+            int nBackupResult = 0;
             if (bRunNow)
             {
-                Console.WriteLine("backup requested");
+                nBackupResult = new DalvoniaBackupManager().nRunBackup();
             }
-            return bResult ? 0 : 1;
+            return bResult ? nBackupResult : 1;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Dalvonia.BackupManager
     /// Builds the list of files pending backup from the saved selection (the data XML) with the
     /// rules of DataXMLHandler, and pages that list for the pending-files view.
     /// </summary>
-    public class DalvoniaBackupManager
+    public partial class DalvoniaBackupManager
     {
         /// <summary>
         /// The pending files in path order (ordinal); null until the list is built.
@@ -97,6 +97,35 @@ namespace Dalvonia.BackupManager
             }
             lstSingle.RemoveAll(sPath => lstRecursive.Contains(sPath));
             return lstSingle;
+        }
+
+        /// <summary>
+        /// The paths of the pending files, building the list when it is not built yet.
+        /// </summary>
+        private List<string> lstPendingFilePaths()
+        {
+            if (lstPendingFiles == null)
+            {
+                nBuildPendingList();
+            }
+            List<string> lstPaths = new List<string>();
+            foreach (PendingViewItem oItem in lstPendingFiles)
+            {
+                lstPaths.Add(oItem.Path);
+            }
+            return lstPaths;
+        }
+
+        /// <summary>
+        /// The stream rules DataXMLHandler loaded for the last build.
+        /// </summary>
+        private Dictionary<FilesExtensionsTypes, FilesExtensions> dicLoadStreamRules()
+        {
+            if (oDataXMLHandler == null)
+            {
+                nBuildPendingList();
+            }
+            return oDataXMLHandler.DicStreamRulesExtensions;
         }
 
         /// <summary>

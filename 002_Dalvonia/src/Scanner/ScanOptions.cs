@@ -102,7 +102,7 @@ namespace Scanner
                     oInnermost = oDrive;
                 }
             }
-            return oInnermost == null || oInnermost.DriveType != DriveType.Network;
+            return oInnermost == null || oInnermost.DriveType != System.IO.DriveType.Network;
         }
 
         private static bool bUnder(string sFolder, string sRoot)

@@ -38,6 +38,8 @@ namespace DalvoniaSharedLib
         public string CESTempFolder { get { return sUnder("CESTemp"); } }
         public string DeDupTempFolderPath { get { return sUnder("DeDupTemp"); } }
         public string SnapshotDBPath { get { return sUnder("RestoreSnapshot.db"); } }
+        public string CESSequencePath { get { return sUnder("CES", "Sequence.txt"); } }
+        public string CESMetaDataPath { get { return sUnder("CES", "MetaData.xml"); } }
         public string ServerActivationLockPath { get { return sUnder("ServerActivation.lock"); } }
     }
 }
