@@ -36,6 +36,13 @@ namespace Dalvonia
             bool bResult;
             bool bNeedRestart;
             bool bRunNow;
+            if (oArgs["activate"] != null)
+            {
+                DalvoniaErrorCodes eCode = new InvisibleActivation().ActivateMachine(sReadRequest(oArgs, "activate"));
+                // NoError, Success and ERR_SUCCESS share 0, so its name is written out.
+                Console.WriteLine("{0} ({1})", eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode);
+                return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
+            }
             if (oArgs["settings"] != null)
             {
                 bResult = new InvisibleSettings().ApplySettings(sReadRequest(oArgs, "settings"), out bNeedRestart, out bRunNow);

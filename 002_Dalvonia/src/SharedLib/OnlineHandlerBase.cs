@@ -1,0 +1,92 @@
+using System;
+using System.Xml;
+using BririRo;
+
+namespace DalvoniaSharedLib
+{
+    /// <summary>
+    /// Base of the handlers that talk to the online service: each owns a DalvoniaOnlineManager and
+    /// builds its settings document and action documents here.
+    /// </summary>
+    public abstract class OnlineHandlerBase
+    {
+        public delegate void OnlineHandlerActionProgress(BackupProgressInfo info);
+        public delegate void OnlineHandlerActionComplete(DalvoniaErrorCodes errorCode);
+        public delegate void OnlineHandlerError(DalvoniaErrorCodes errorCode, string message);
+
+        public abstract event OnlineHandlerActionProgress OnlineHandlerActionProgressEvent;
+        public abstract event OnlineHandlerActionComplete OnlineHandlerActionCompleteEvent;
+        public abstract event OnlineHandlerError OnlineHandlerErrorEvent;
+
+        protected DalvoniaOnlineManager oBririRo;
+
+        protected OnlineHandlerBase()
+        {
+            oBririRo = new DalvoniaOnlineManager();
+        }
+
+        /// <summary>
+        /// Sends the handler's request for the machine; a handler that has one overrides this.
+        /// </summary>
+        public virtual void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
+        {
+            throw new NotSupportedException(GetType().Name + " sends no request of its own");
+        }
+
+        /// <summary>
+        /// Whether a policy node applies to this handler; by default every node does.
+        /// </summary>
+        public virtual bool bComparePolicy(XmlNode xNodeData)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// The settings document for the online manager: the account's server URL from the
+        /// online settings, or the master URL (AppConfig:MasterServerURL) when bMasterServer is
+        /// set; bForceSSL sends an http URL as https.
+        /// </summary>
+        protected XmlDocument xDocCreateSettingsXMLforOMCall(Settings oSettings, bool bMasterServer, bool bForceSSL)
+        {
+            string sURL = bMasterServer ? oSettings.sGetAppConfig("AppConfig:MasterServerURL") : oSettings._OnlineSettings.ServerURL;
+            if (bForceSSL && !String.IsNullOrEmpty(sURL) && sURL.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+            {
+                sURL = "https://" + sURL.Substring("http://".Length);
+            }
+            return xDocCreateSettingsXML(sURL);
+        }
+
+        /// <summary>
+        /// &lt;OnlineSettings&gt;&lt;ServerURL&gt;sServerURL&lt;/ServerURL&gt;&lt;/OnlineSettings&gt;
+        /// </summary>
+        public static XmlDocument xDocCreateSettingsXML(string sServerURL)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            XmlElement xeRoot = xDoc.CreateElement("OnlineSettings");
+            XmlElement xeURL = xDoc.CreateElement("ServerURL");
+            xeURL.InnerText = sServerURL ?? "";
+            xeRoot.AppendChild(xeURL);
+            xDoc.AppendChild(xeRoot);
+            return xDoc;
+        }
+
+        /// <summary>
+        /// &lt;OnlineApi&gt;&lt;GUID&gt;sGUID&lt;/GUID&gt;&lt;Action type=".." id=".."/&gt;&lt;/OnlineApi&gt;;
+        /// the caller appends its ClientXml under Action.
+        /// </summary>
+        public static XmlDocument xmlDocBuildActionHeader(string sActionType, int nActionID, string sGUID)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            XmlElement xeRoot = xDoc.CreateElement("OnlineApi");
+            XmlElement xeGUID = xDoc.CreateElement("GUID");
+            xeGUID.InnerText = sGUID ?? "";
+            xeRoot.AppendChild(xeGUID);
+            XmlElement xeAction = xDoc.CreateElement("Action");
+            xeAction.SetAttribute("type", sActionType);
+            xeAction.SetAttribute("id", nActionID.ToString());
+            xeRoot.AppendChild(xeAction);
+            xDoc.AppendChild(xeRoot);
+            return xDoc;
+        }
+    }
+}
