@@ -62,6 +62,16 @@ namespace Dalvonia
                 Console.WriteLine("result={0} forceRunNow={1}", bResult, bRunNow);
                 return nRunNowIfAsked(bResult, bRunNow);
             }
+            if (oArgs["listfiles"] != null)
+            {
+                InvisibleListFiles.ListResponse oFiles = new InvisibleListFiles().ListFiles(sReadRequest(oArgs, "listfiles"));
+                return nPrintList(oFiles.ErrorCode, oFiles.ErrorMessage, oFiles.ItemsXML);
+            }
+            if (oArgs["listversions"] != null)
+            {
+                InvisibleListVersions.ListResponse oVersions = new InvisibleListVersions().ListFiles(sReadRequest(oArgs, "listversions"));
+                return nPrintList(oVersions.ErrorCode, oVersions.ErrorMessage, oVersions.ItemsXML);
+            }
             if (oArgs["listpending"] != null)
             {
                 InvisibleListPendingFiles.ListResponse oResponse = new InvisibleListPendingFiles(new DalvoniaBackupManager()).ListFiles(sReadRequest(oArgs, "listpending"));
@@ -74,6 +84,13 @@ namespace Dalvonia
             }
             Console.WriteLine(sUsage);
             return 2;
+        }
+
+        static int nPrintList(DalvoniaErrorCodes eCode, string sMessage, string sItemsXML)
+        {
+            Console.WriteLine("{0} ({1}) {2}", eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode, sMessage);
+            Console.WriteLine(sItemsXML);
+            return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
         }
 
         static string sReadRequest(Arguments oArgs, string sCommand)

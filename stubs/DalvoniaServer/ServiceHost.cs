@@ -47,6 +47,7 @@ namespace DalvoniaServer
             xDocData.Load(sDataFile);
             BaseUrl = "http://127.0.0.1:" + nPort + "/";
             AccountActions.vRegister(dicActions);
+            CatalogActions.vRegister(dicActions);
         }
 
         public static ServiceHost Start(int port, string dataFile)

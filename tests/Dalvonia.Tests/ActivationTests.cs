@@ -136,8 +136,7 @@ namespace Dalvonia.Tests
         [Fact]
         public void DeactivatedAccountAddsNoMachine()
         {
-            // The first commit's handler counts AccountIsDeactivated as a plain break, i.e. NoError.
-            Assert.Equal(DalvoniaErrorCodes.NoError, eActivate("off@x", "DEV"));
+            Assert.Equal(DalvoniaErrorCodes.AccountIsDeactivated, eActivate("off@x", "DEV"));
             Assert.False(bMachineSaved());
             Assert.Equal(0, nMachines("off@x"));
         }
@@ -146,7 +145,7 @@ namespace Dalvonia.Tests
         public void FullCapacityInServerModeWritesTheLockFile()
         {
             vWriteConfig("1");
-            Assert.Equal(DalvoniaErrorCodes.NoError, eActivate("full@x", "DEV"));
+            Assert.Equal(DalvoniaErrorCodes.LimitedDeviceCapacityReached, eActivate("full@x", "DEV"));
             Assert.True(File.Exists(Settings.GetInstance().GetServerActivationLockPath()));
             Assert.False(bMachineSaved());
             Assert.Equal(1, nMachines("full@x"));

@@ -111,7 +111,7 @@ namespace Dalvonia.InvisibleConfig
         {
             bool lockServerActivation = false;
             bool restoreFailed = false;
-            // Reset first so that cases that only break count as success.
+            // Reset first so that the cases that succeed count as success.
             _lastActivationError = DalvoniaErrorCodes.NoError;
             switch (errorCode)
             {
@@ -119,10 +119,12 @@ namespace Dalvonia.InvisibleConfig
                 case DalvoniaErrorCodes.DalvoniaCPUCapacityReached:
                 case DalvoniaErrorCodes.DalvoniaServerCapacityReached:
                     lockServerActivation = true;
+                    _lastActivationError = errorCode;
                     break;
 
                 case DalvoniaErrorCodes.BackupItemDeleted:
                 case DalvoniaErrorCodes.AccountIsDeactivated:
+                    _lastActivationError = errorCode;
                     break;
 
                 case DalvoniaErrorCodes.ComputerAddedToOnlineEmptyBackup:

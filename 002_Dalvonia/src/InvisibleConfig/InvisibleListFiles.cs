@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Security.Principal;
 using DalvoniaSharedLib;
-using Dalvonia.CommonTypes;
 using System.Xml;
 
 namespace Dalvonia.InvisibleConfig

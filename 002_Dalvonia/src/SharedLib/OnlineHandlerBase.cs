@@ -57,6 +57,54 @@ namespace DalvoniaSharedLib
         }
 
         /// <summary>
+        /// Sends one MetaFunction action (ClientXml/Root/Settings with the action's name, the
+        /// machine's account and GUID, then sParamsXml) to the account's server and waits for the
+        /// answer. Returns the answer's Message node with its error code and message text; a
+        /// transport failure gives its code and no node.
+        /// </summary>
+        protected XmlNode xnSendClientAction(Settings oSettings, MachineInfo oInfo, string sAction, string sParamsXml, out DalvoniaErrorCodes eCode, out string sMessage)
+        {
+            XmlDocument xDocAction = xmlDocBuildActionHeader("MetaFunction", 1, oInfo.MachineGUID);
+            XmlElement xeClientXml = xDocAction.CreateElement("ClientXml");
+            xeClientXml.InnerXml = "<Root><Settings><Action>" + sAction + "</Action>" +
+                "<AccountEmail><![CDATA[" + oInfo.AccountEmail + "]]></AccountEmail>" +
+                "<AccountPassWord><![CDATA[" + oInfo.AccountPassWord + "]]></AccountPassWord>" +
+                "<GUID><![CDATA[" + oInfo.MachineGUID + "]]></GUID>" + sParamsXml + "</Settings></Root>";
+            xDocAction.SelectSingleNode("OnlineApi/Action").AppendChild(xeClientXml);
+
+            string sReply = null;
+            DalvoniaErrorCodes eTransport = DalvoniaErrorCodes.ERR_SUCCESS;
+            string sTransport = "";
+            Action<string> oReply = delegate (string sResult) { sReply = sResult; };
+            Action<DalvoniaErrorCodes, string> oError = delegate (DalvoniaErrorCodes eError, string sError) { eTransport = eError; sTransport = sError; };
+            oBririRo.MetaFunctionCompleteEvent += oReply;
+            oBririRo.ErrorOccurred += oError;
+            try
+            {
+                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(oSettings, false, false), xDocAction }, false);
+            }
+            finally
+            {
+                oBririRo.MetaFunctionCompleteEvent -= oReply;
+                oBririRo.ErrorOccurred -= oError;
+            }
+            eCode = eTransport;
+            sMessage = sTransport;
+            if (sReply == null)
+            {
+                return null;
+            }
+            XmlDocument xDocReply = new XmlDocument();
+            xDocReply.XmlResolver = null;
+            xDocReply.LoadXml(sReply);
+            XmlNode xnError = xDocReply.SelectSingleNode("/OnlineApi/Response/ErrorCode");
+            XmlNode xnMessage = xDocReply.SelectSingleNode("/OnlineApi/Response/Message");
+            eCode = xnError == null ? DalvoniaErrorCodes.ERR_SUCCESS : (DalvoniaErrorCodes)Convert.ToInt32(xnError.InnerText);
+            sMessage = xnMessage == null ? "" : xnMessage.InnerText;
+            return xnMessage;
+        }
+
+        /// <summary>
         /// &lt;OnlineSettings&gt;&lt;ServerURL&gt;sServerURL&lt;/ServerURL&gt;&lt;/OnlineSettings&gt;
         /// </summary>
         public static XmlDocument xDocCreateSettingsXML(string sServerURL)
