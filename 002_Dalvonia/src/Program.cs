@@ -72,6 +72,10 @@ namespace Dalvonia
                 InvisibleListVersions.ListResponse oVersions = new InvisibleListVersions().ListFiles(sReadRequest(oArgs, "listversions"));
                 return nPrintList(oVersions.ErrorCode, oVersions.ErrorMessage, oVersions.ItemsXML);
             }
+            if (oArgs["restore"] != null)
+            {
+                return nRestore(sReadRequest(oArgs, "restore"));
+            }
             if (oArgs["listpending"] != null)
             {
                 InvisibleListPendingFiles.ListResponse oResponse = new InvisibleListPendingFiles(new DalvoniaBackupManager()).ListFiles(sReadRequest(oArgs, "listpending"));
@@ -84,6 +88,28 @@ namespace Dalvonia
             }
             Console.WriteLine(sUsage);
             return 2;
+        }
+
+        /// <summary>
+        /// Lists the request's items through the service into a restore job, which keeps them in
+        /// the snapshot database, and prints the files queued with the totals.
+        /// </summary>
+        static int nRestore(string sRequest)
+        {
+            MachineInfo oInfo = new MachineInfo();
+            if (!oInfo.bloadMachineInfoFromDisk())
+            {
+                throw new Exception("Failed Loading Device Information");
+            }
+            RestoreWorkers oWorker = RestoreWorkers.oParseRequest(sRequest, oInfo);
+            DalvoniaErrorCodes eCode = oWorker.ePopulate(Settings.GetInstance()._DalvoniaPaths.SnapshotDBPath);
+            foreach (System.Collections.Generic.KeyValuePair<ulong, RestoreFileInfoItem> kvItem in oWorker.lstGetRestoreList())
+            {
+                Console.WriteLine("{0}\t{1}\t{2}", kvItem.Value.FilePath, kvItem.Value.FileSizeFlat, kvItem.Value.sTargetPath);
+            }
+            Console.WriteLine("files={0} copySize={1} downloadSize={2} result={3} ({4})", oWorker.lstGetRestoreList().Count,
+                oWorker.nTotalCopySize, oWorker.nTotalDownloadSize, eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode);
+            return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
         }
 
         static int nPrintList(DalvoniaErrorCodes eCode, string sMessage, string sItemsXML)

@@ -33,6 +33,10 @@ namespace DalvoniaServer
         /// </summary>
         public readonly Dictionary<string, ActionHandler> dicActions = new Dictionary<string, ActionHandler>();
         public string BaseUrl { get; private set; }
+        /// <summary>
+        /// How many action requests were answered.
+        /// </summary>
+        public int nRequests;
         public XmlDocument xDocData { get; private set; }
 
         private readonly string sDataFile;
@@ -48,6 +52,7 @@ namespace DalvoniaServer
             BaseUrl = "http://127.0.0.1:" + nPort + "/";
             AccountActions.vRegister(dicActions);
             CatalogActions.vRegister(dicActions);
+            RestoreActions.vRegister(dicActions);
         }
 
         public static ServiceHost Start(int port, string dataFile)
@@ -212,6 +217,7 @@ namespace DalvoniaServer
                 {
                     lock (oDataLock)
                     {
+                        nRequests++;
                         eCode = oHandler(this, xeSettings, xeMessage);
                     }
                 }

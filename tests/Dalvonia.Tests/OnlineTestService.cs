@@ -18,12 +18,12 @@ namespace Dalvonia.Tests
         public readonly string sData;
         public readonly ServiceHost oHost;
 
-        public OnlineTestService(string sMachineXml, bool bActivated)
+        public OnlineTestService(string sMachineXml, bool bActivated, string sServiceAttributes = "")
         {
             sDir = Path.Combine(sRoot, "data");
             sData = Path.Combine(sRoot, "service.xml");
             Directory.CreateDirectory(sDir);
-            File.WriteAllText(sData, "<Service><Account email='me@x' password='me@x' deviceToken='DEV' state='active' computersCapacity='3' planType='0' coldCap='0'>"
+            File.WriteAllText(sData, "<Service " + sServiceAttributes + "><Account email='me@x' password='me@x' deviceToken='DEV' state='active' computersCapacity='3' planType='0' coldCap='0'>"
                 + "<Machine guid='GUID-1' name='pc' flags='0' backupSize='0' backupSizeCold='0' lastActivity='0'>" + sMachineXml + "</Machine></Account></Service>");
             TcpListener oProbe = new TcpListener(IPAddress.Loopback, 0);
             oProbe.Start();
@@ -40,7 +40,7 @@ namespace Dalvonia.Tests
 
         public static string sFile(string sPath, string sFlags, params long[] arrModDates)
         {
-            string sXml = "<File path='" + sPath + "' id='" + Math.Abs(sPath.GetHashCode()) + "' flags='" + sFlags + "'>";
+            string sXml = "<File path='" + sPath + "' id='" + Math.Abs(sPath.GetHashCode()) + "' flags='" + sFlags + "'" + (sPath.Contains("cold") ? " cold='1'>" : ">");
             for (int nVersion = 0; nVersion < arrModDates.Length; nVersion++)
             {
                 sXml += "<Version number='" + (nVersion + 1) + "' size='" + (10 + nVersion) + "' compressedSize='5' mdate='" + arrModDates[nVersion]
