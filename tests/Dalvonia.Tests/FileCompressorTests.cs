@@ -90,6 +90,19 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void DataSelectionThatAsksToRunNowStagesThePendingFilesFromTheStart()
+        {
+            vSetUp("", false);
+            string sTree = TestRun.sNewFolder();
+            File.WriteAllText(Path.Combine(sTree, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(sTree, "b.doc"), "b");
+            string sOut;
+            Assert.Equal(0, TestRun.nRunRequest(sDir, "data", "<root><data><paths><item path='" + sTree + "' folder='1'/></paths></data></root>", out sOut));
+            Assert.Contains("staged 2 of 2 files", sOut);
+            Assert.Equal(2, Directory.GetFiles(sCache, "*.gsxml").Length);
+        }
+
+        [Fact]
         public void CompressFileFollowsSizeEncryptionAndTypeRules()
         {
             vSetUp("<MaxFileSizeToCompress>1000</MaxFileSizeToCompress><ThumbnailMinFileSize>500</ThumbnailMinFileSize>", false);
