@@ -8,7 +8,6 @@ namespace Dalvonia
     using DalvoniaSharedLib;
     using BririRo;
     using System.Threading;
-    using Dalvonia.CommonTypes;
 
 
     /// <summary>
