@@ -40,8 +40,7 @@ namespace Dalvonia
             if (oArgs["activate"] != null)
             {
                 DalvoniaErrorCodes eCode = new InvisibleActivation().ActivateMachine(sReadRequest(oArgs, "activate"));
-                // NoError, Success and ERR_SUCCESS share 0, so its name is written out.
-                Console.WriteLine("{0} ({1})", eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode);
+                Console.WriteLine(sCodeText(eCode));
                 return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
             }
             if (oArgs["settings"] != null)
@@ -107,14 +106,23 @@ namespace Dalvonia
             {
                 Console.WriteLine("{0}\t{1}\t{2}", kvItem.Value.FilePath, kvItem.Value.FileSizeFlat, kvItem.Value.sTargetPath);
             }
-            Console.WriteLine("files={0} copySize={1} downloadSize={2} result={3} ({4})", oWorker.lstGetRestoreList().Count,
-                oWorker.nTotalCopySize, oWorker.nTotalDownloadSize, eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode);
+            Console.WriteLine("files={0} copySize={1} downloadSize={2} result={3}", oWorker.lstGetRestoreList().Count,
+                oWorker.nTotalCopySize, oWorker.nTotalDownloadSize, sCodeText(eCode));
             return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
+        }
+
+        /// <summary>
+        /// The code's name and number; NoError, Success and ERR_SUCCESS share 0, so its name is
+        /// written out.
+        /// </summary>
+        static string sCodeText(DalvoniaErrorCodes eCode)
+        {
+            return String.Format("{0} ({1})", eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode);
         }
 
         static int nPrintList(DalvoniaErrorCodes eCode, string sMessage, string sItemsXML)
         {
-            Console.WriteLine("{0} ({1}) {2}", eCode == DalvoniaErrorCodes.NoError ? "NoError" : eCode.ToString(), (int)eCode, sMessage);
+            Console.WriteLine("{0} {1}", sCodeText(eCode), sMessage);
             Console.WriteLine(sItemsXML);
             return eCode == DalvoniaErrorCodes.NoError ? 0 : 1;
         }

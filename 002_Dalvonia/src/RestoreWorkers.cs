@@ -234,14 +234,22 @@ namespace Dalvonia
         }
 
         /// <summary>
+        /// The item's path below a folder: drive colon and leading separators dropped, in this
+        /// system's separators.
+        /// </summary>
+        private static string sRelativePath(RestoreFileInfoItem oItem)
+        {
+            return oItem.FilePath.Replace('\\', '/').Replace(":", "").TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
+        }
+
+        /// <summary>
         /// The item's place under the restore folder, its path kept below the folder. Success
         /// when the file must come from the service; FileAlreadyRestored when an identical file
         /// (same size and modification time) is already there.
         /// </summary>
         public DalvoniaErrorCodes VerifyFileDownload(ref RestoreFileInfoItem oItem, bool bOverwrite)
         {
-            string sRelative = oItem.FilePath.Replace('\\', '/').Replace(":", "").TrimStart('/');
-            oItem.sTargetPath = Path.Combine(sRestoreFolder, sRelative.Replace('/', Path.DirectorySeparatorChar));
+            oItem.sTargetPath = Path.Combine(sRestoreFolder, sRelativePath(oItem));
             FileInfo fiTarget = new FileInfo(oItem.sTargetPath);
             if (!bOverwrite && fiTarget.Exists && (ulong)fiTarget.Length == oItem.FileSizeFlat && fiTarget.LastWriteTime == oItem.ModDate)
             {
@@ -262,8 +270,7 @@ namespace Dalvonia
             {
                 return DalvoniaErrorCodes.ERR_SUCCESS;
             }
-            string sRelative = oItem.FilePath.Replace('\\', '/').Replace(":", "").TrimStart('/');
-            FileInfo fiHybrid = new FileInfo(Path.Combine(oConfig.HybridBackupFolder, sRelative.Replace('/', Path.DirectorySeparatorChar)));
+            FileInfo fiHybrid = new FileInfo(Path.Combine(oConfig.HybridBackupFolder, sRelativePath(oItem)));
             if (fiHybrid.Exists && (ulong)fiHybrid.Length == oItem.FileSizeFlat)
             {
                 oItem.sHybridPath = fiHybrid.FullName;

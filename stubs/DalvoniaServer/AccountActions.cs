@@ -111,7 +111,10 @@ namespace DalvoniaServer
             return DalvoniaErrorCodes.ComputerAddedToOfflineEmptyBackup;
         }
 
-        static XmlElement xeAccount(ServiceHost oHost, XmlElement xeSettings)
+        /// <summary>
+        /// The account the request's AccountEmail and AccountPassWord name, or null.
+        /// </summary>
+        public static XmlElement xeAccount(ServiceHost oHost, XmlElement xeSettings)
         {
             return oHost.xeFindAccount(ServiceHost.sSetting(xeSettings, "AccountEmail"), ServiceHost.sSetting(xeSettings, "AccountPassWord"));
         }

@@ -22,7 +22,7 @@ namespace DalvoniaServer
         /// </summary>
         public static XmlElement xeRequestMachine(ServiceHost oHost, XmlElement xeSettings, XmlElement xeMessage, out DalvoniaErrorCodes eCode)
         {
-            XmlElement xeAccount = oHost.xeFindAccount(ServiceHost.sSetting(xeSettings, "AccountEmail"), ServiceHost.sSetting(xeSettings, "AccountPassWord"));
+            XmlElement xeAccount = AccountActions.xeAccount(oHost, xeSettings);
             XmlElement xeMachine = xeAccount == null ? null : oHost.xeFindMachine(xeAccount, ServiceHost.sSetting(xeSettings, "GUID"));
             eCode = xeAccount == null ? DalvoniaErrorCodes.WrongEmailOrPassword
                 : (xeMachine == null ? DalvoniaErrorCodes.InvalidMachineGUID : DalvoniaErrorCodes.ERR_SUCCESS);

@@ -9,9 +9,9 @@ using System.Runtime.InteropServices.ComTypes;
 namespace DalvoniaSharedLib
 {
     /// <summary>
-    /// A managed IStream over an open file: Read, Write, Seek, Stat, SetLength and Commit work on
-    /// the file; range locking, Clone, CopyTo and Revert are not offered (E_NOTIMPL), as a simple
-    /// file stream does not offer them either. Dispose closes the file.
+    /// A managed, read-only IStream over an open file: Read, Seek and Stat work on the file (Commit
+    /// has nothing to write); writing, range locking, Clone, CopyTo and Revert are not offered
+    /// (E_NOTIMPL). Dispose closes the file.
     /// </summary>
     public class ShellFileStream : IStream, IDisposable
     {
@@ -45,11 +45,7 @@ namespace DalvoniaSharedLib
 
         public void Write(byte[] pv, int cb, IntPtr pcbWritten)
         {
-            oFile.Write(pv, 0, cb);
-            if (pcbWritten != IntPtr.Zero)
-            {
-                Marshal.WriteInt32(pcbWritten, cb);
-            }
+            throw new COMException("The stream is read-only", E_NOTIMPL);
         }
 
         public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
@@ -63,7 +59,7 @@ namespace DalvoniaSharedLib
 
         public void SetSize(long libNewSize)
         {
-            oFile.SetLength(libNewSize);
+            throw new COMException("The stream is read-only", E_NOTIMPL);
         }
 
         public void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pstatstg, int grfStatFlag)
@@ -77,7 +73,6 @@ namespace DalvoniaSharedLib
 
         public void Commit(int grfCommitFlags)
         {
-            oFile.Flush();
         }
 
         public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)

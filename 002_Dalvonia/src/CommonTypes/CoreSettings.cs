@@ -33,16 +33,7 @@ namespace Dalvonia.CommonTypes
         /// </summary>
         public eunmCPUMode CPUMode
         {
-            get
-            {
-                string sMode = Settings.GetInstance().sGetAppConfig("AppConfig:CPUMode");
-                eunmCPUMode eMode;
-                if (!System.String.IsNullOrEmpty(sMode) && System.Enum.TryParse(sMode, true, out eMode))
-                {
-                    return eMode;
-                }
-                return eunmCPUMode.NormalMode;
-            }
+            get { return Settings.GetInstance().eGetAppConfigEnum("AppConfig:CPUMode", eunmCPUMode.NormalMode); }
         }
     }
 }

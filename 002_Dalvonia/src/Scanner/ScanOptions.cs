@@ -14,7 +14,6 @@ namespace Scanner
     {
         public bool m_bAllowNonLocalDrives;
         private List<GlobalRuleObj> m_lstGlobalRules;
-        private List<DriveInfo> m_lstDrives;
 
         /// <summary>
         /// Starts the rule list with the client's own folders (program and data folder), which
@@ -77,38 +76,7 @@ namespace Scanner
         /// </summary>
         public bool bIsAllowedFolder(string sFolder)
         {
-            if (m_bAllowNonLocalDrives)
-            {
-                return true;
-            }
-            if (m_lstDrives == null)
-            {
-                m_lstDrives = new List<DriveInfo>();
-                try
-                {
-                    m_lstDrives.AddRange(DriveInfo.GetDrives());
-                }
-                catch (Exception)
-                {
-                    // The drive list cannot be read; no folder is taken for a network one.
-                }
-            }
-            DriveInfo oInnermost = null;
-            foreach (DriveInfo oDrive in m_lstDrives)
-            {
-                string sRoot = oDrive.RootDirectory.FullName;
-                if (bUnder(sFolder, sRoot) && (oInnermost == null || sRoot.Length > oInnermost.RootDirectory.FullName.Length))
-                {
-                    oInnermost = oDrive;
-                }
-            }
-            return oInnermost == null || oInnermost.DriveType != System.IO.DriveType.Network;
-        }
-
-        private static bool bUnder(string sFolder, string sRoot)
-        {
-            string sPrefix = sRoot.EndsWith(Path.DirectorySeparatorChar.ToString()) ? sRoot : sRoot + Path.DirectorySeparatorChar;
-            return sFolder == sRoot || sFolder.StartsWith(sPrefix, StringComparison.Ordinal);
+            return m_bAllowNonLocalDrives || LocalDrivesEnumHandler.ForceGetDriveType(sFolder) != DalvoniaSharedLib.DriveType.Network;
         }
     }
 }

@@ -95,10 +95,7 @@ namespace DalvoniaSharedLib
         {
             eCode = DalvoniaErrorCodes.NoError;
             dicResult = new Dictionary<string, string>();
-            XmlDocument xDocAction = OnlineHandlerBase.xmlDocBuildActionHeader("MetaFunction", 1, "");
-            XmlElement xeClientXml = xDocAction.CreateElement("ClientXml");
             StringBuilder bXML = new StringBuilder();
-            bXML.Append("<Root><Settings>");
             bXML.Append("<Action>" + sAction + "</Action>");
             bXML.Append("<AccountEmail>" + SecurityElement.Escape(sEmail ?? "") + "</AccountEmail>");
             bXML.Append("<AccountPassWord>" + SecurityElement.Escape(sPassword ?? "") + "</AccountPassWord>");
@@ -107,30 +104,19 @@ namespace DalvoniaSharedLib
             {
                 bXML.Append("<" + kvParam.Key + ">" + SecurityElement.Escape(kvParam.Value ?? "") + "</" + kvParam.Key + ">");
             }
-            bXML.Append("</Settings></Root>");
-            xeClientXml.InnerXml = bXML.ToString();
-            xDocAction.SelectSingleNode("OnlineApi/Action").AppendChild(xeClientXml);
 
-            string sResponse = null;
-            string sError = null;
-            DalvoniaErrorCodes eTransportCode = DalvoniaErrorCodes.NoError;
-            DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
-            oManager.MetaFunctionCompleteEvent += delegate(string sResult) { sResponse = sResult; };
-            oManager.ErrorOccurred += delegate(DalvoniaErrorCodes eError, string sMessage) { eTransportCode = eError; sError = sMessage; };
-            oManager.vPrepareActions(new XmlDocument[] { OnlineHandlerBase.xDocCreateSettingsXML(sURL), xDocAction }, false);
-
-            if (sResponse == null)
-            {
-                dicResult["Message"] = sError;
-                CoreStaticMembers.ologger.LogError(sAction + " failed: " + sError);
-                vRaise(_actionError, eTransportCode, dicResult);
-                return false;
-            }
             try
             {
-                XmlDocument xDocResponse = new XmlDocument();
-                xDocResponse.XmlResolver = null;
-                xDocResponse.LoadXml(sResponse);
+                DalvoniaErrorCodes eTransportCode;
+                string sError;
+                XmlDocument xDocResponse = OnlineHandlerBase.xDocSendAction(new DalvoniaOnlineManager(), sURL, "", bXML.ToString(), out eTransportCode, out sError);
+                if (xDocResponse == null)
+                {
+                    dicResult["Message"] = sError;
+                    CoreStaticMembers.ologger.LogError(sAction + " failed: " + sError);
+                    vRaise(_actionError, eTransportCode, dicResult);
+                    return false;
+                }
                 eCode = (DalvoniaErrorCodes)Convert.ToInt32(xDocResponse.SelectSingleNode("/OnlineApi/Response/ErrorCode").InnerText);
                 XmlNode xnMessage = xDocResponse.SelectSingleNode("/OnlineApi/Response/Message");
                 if (xnMessage != null)

@@ -64,32 +64,53 @@ namespace DalvoniaSharedLib
         /// </summary>
         protected XmlNode xnSendClientAction(Settings oSettings, MachineInfo oInfo, string sAction, string sParamsXml, out DalvoniaErrorCodes eCode, out string sMessage)
         {
-            XmlDocument xDocAction = xmlDocBuildActionHeader("MetaFunction", 1, oInfo.MachineGUID);
-            XmlElement xeClientXml = xDocAction.CreateElement("ClientXml");
-            xeClientXml.InnerXml = "<Root><Settings><Action>" + sAction + "</Action>" +
+            string sSettingsXml = "<Action>" + sAction + "</Action>" +
                 "<AccountEmail><![CDATA[" + oInfo.AccountEmail + "]]></AccountEmail>" +
                 "<AccountPassWord><![CDATA[" + oInfo.AccountPassWord + "]]></AccountPassWord>" +
-                "<GUID><![CDATA[" + oInfo.MachineGUID + "]]></GUID>" + sParamsXml + "</Settings></Root>";
+                "<GUID><![CDATA[" + oInfo.MachineGUID + "]]></GUID>" + sParamsXml;
+            XmlDocument xDocReply = xDocSendAction(oBririRo, oSettings._OnlineSettings.ServerURL, oInfo.MachineGUID, sSettingsXml, out eCode, out sMessage);
+            if (xDocReply == null)
+            {
+                return null;
+            }
+            XmlNode xnError = xDocReply.SelectSingleNode("/OnlineApi/Response/ErrorCode");
+            XmlNode xnMessage = xDocReply.SelectSingleNode("/OnlineApi/Response/Message");
+            eCode = xnError == null ? DalvoniaErrorCodes.ERR_SUCCESS : (DalvoniaErrorCodes)Convert.ToInt32(xnError.InnerText);
+            sMessage = xnMessage == null ? "" : xnMessage.InnerText;
+            return xnMessage;
+        }
+
+        /// <summary>
+        /// Sends one MetaFunction action, its ClientXml/Root/Settings holding sSettingsXml, to sURL
+        /// through oManager and waits for the answer: the answer document, or null with the
+        /// transport failure's code and message. An unreadable answer throws XmlException.
+        /// </summary>
+        public static XmlDocument xDocSendAction(DalvoniaOnlineManager oManager, string sURL, string sGUID, string sSettingsXml,
+            out DalvoniaErrorCodes eTransport, out string sTransport)
+        {
+            XmlDocument xDocAction = xmlDocBuildActionHeader("MetaFunction", 1, sGUID);
+            XmlElement xeClientXml = xDocAction.CreateElement("ClientXml");
+            xeClientXml.InnerXml = "<Root><Settings>" + sSettingsXml + "</Settings></Root>";
             xDocAction.SelectSingleNode("OnlineApi/Action").AppendChild(xeClientXml);
 
             string sReply = null;
-            DalvoniaErrorCodes eTransport = DalvoniaErrorCodes.ERR_SUCCESS;
-            string sTransport = "";
+            DalvoniaErrorCodes eError = DalvoniaErrorCodes.ERR_SUCCESS;
+            string sError = "";
             Action<string> oReply = delegate (string sResult) { sReply = sResult; };
-            Action<DalvoniaErrorCodes, string> oError = delegate (DalvoniaErrorCodes eError, string sError) { eTransport = eError; sTransport = sError; };
-            oBririRo.MetaFunctionCompleteEvent += oReply;
-            oBririRo.ErrorOccurred += oError;
+            Action<DalvoniaErrorCodes, string> oError = delegate (DalvoniaErrorCodes eCode, string sMessage) { eError = eCode; sError = sMessage; };
+            oManager.MetaFunctionCompleteEvent += oReply;
+            oManager.ErrorOccurred += oError;
             try
             {
-                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(oSettings, false, false), xDocAction }, false);
+                oManager.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXML(sURL), xDocAction }, false);
             }
             finally
             {
-                oBririRo.MetaFunctionCompleteEvent -= oReply;
-                oBririRo.ErrorOccurred -= oError;
+                oManager.MetaFunctionCompleteEvent -= oReply;
+                oManager.ErrorOccurred -= oError;
             }
-            eCode = eTransport;
-            sMessage = sTransport;
+            eTransport = eError;
+            sTransport = sError;
             if (sReply == null)
             {
                 return null;
@@ -97,11 +118,7 @@ namespace DalvoniaSharedLib
             XmlDocument xDocReply = new XmlDocument();
             xDocReply.XmlResolver = null;
             xDocReply.LoadXml(sReply);
-            XmlNode xnError = xDocReply.SelectSingleNode("/OnlineApi/Response/ErrorCode");
-            XmlNode xnMessage = xDocReply.SelectSingleNode("/OnlineApi/Response/Message");
-            eCode = xnError == null ? DalvoniaErrorCodes.ERR_SUCCESS : (DalvoniaErrorCodes)Convert.ToInt32(xnError.InnerText);
-            sMessage = xnMessage == null ? "" : xnMessage.InnerText;
-            return xnMessage;
+            return xDocReply;
         }
 
         /// <summary>

@@ -1,7 +1,3 @@
-using System;
-using System.Security.Cryptography;
-using System.Text;
-
 namespace DalvoniaSharedLib
 {
     public static class Platform
@@ -12,11 +8,7 @@ namespace DalvoniaSharedLib
         /// </summary>
         public static ulong ComputeHash(string sText)
         {
-            using (MD5 oMd5 = MD5.Create())
-            {
-                byte[] arrHash = oMd5.ComputeHash(Encoding.UTF8.GetBytes((sText ?? "").ToLowerInvariant()));
-                return BitConverter.ToUInt64(arrHash, 0);
-            }
+            return HashGenerator.sComputeHashForString(sText, false);
         }
 
         /// <summary>

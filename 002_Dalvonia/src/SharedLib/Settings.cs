@@ -138,6 +138,17 @@ namespace DalvoniaSharedLib
         }
 
         /// <summary>
+        /// The AppConfig value of the key as a member of the enum (by name, without regard to
+        /// case); eDefault when it is missing or unknown.
+        /// </summary>
+        public T eGetAppConfigEnum<T>(string sKey, T eDefault) where T : struct
+        {
+            string sValue = sGetAppConfig(sKey);
+            T eValue;
+            return (!String.IsNullOrEmpty(sValue) && Enum.TryParse(sValue, true, out eValue)) ? eValue : eDefault;
+        }
+
+        /// <summary>
         /// Writes the configuration and the online settings to the local configuration, keeping
         /// its other sections.
         /// </summary>

@@ -1,4 +1,3 @@
-using System;
 using DalvoniaSharedLib;
 
 namespace Core.OCR
@@ -24,13 +23,7 @@ namespace Core.OCR
         /// </summary>
         public static LanguagesEnum eConfiguredLanguage()
         {
-            string sLanguage = Settings.GetInstance().sGetAppConfig("AppConfig:OCRLanguage");
-            LanguagesEnum eLanguage;
-            if (!String.IsNullOrEmpty(sLanguage) && Enum.TryParse(sLanguage, true, out eLanguage))
-            {
-                return eLanguage;
-            }
-            return LanguagesEnum.English;
+            return Settings.GetInstance().eGetAppConfigEnum("AppConfig:OCRLanguage", LanguagesEnum.English);
         }
     }
 }
