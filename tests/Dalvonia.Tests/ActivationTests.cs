@@ -15,7 +15,7 @@ namespace Dalvonia.Tests
     public class ActivationTests : IDisposable
     {
         const string sAccounts = @"<Service>
-  <Account email='new@x' password='new@x' deviceToken='DEV' state='active' computersCapacity='3' planType='1' coldCap='0'>
+  <Account email='new@x' password='new@x' deviceToken='DEV' state='active' computersCapacity='3' planType='1' coldCap='5'>
     <Machine guid='G-1' name='office' flags='0' backupSize='0' backupSizeCold='0' lastActivity='0'/></Account>
   <Account email='old@x' password='old@x' deviceToken='DEV' state='active' computersCapacity='1' planType='0' coldCap='0'>
     <Machine guid='G-OLD' name='laptop' flags='0' backupSize='9' backupSizeCold='0' lastActivity='0' archive='old.zip' linked='0'/></Account>
@@ -94,6 +94,7 @@ namespace Dalvonia.Tests
             xDoc.Load(sData);
             Assert.NotNull(xDoc.SelectSingleNode("//Machine[@guid='" + oInfo.MachineGUID + "']"));
             Assert.Equal("http://127.0.0.1:" + nPort + "/", Settings.GetInstance()._OnlineSettings.ServerURL);
+            Assert.Equal(5UL, Settings.GetInstance()._OnlineSettings.ColdStorageCapacity);
         }
 
         [Fact]

@@ -64,11 +64,18 @@ namespace DalvoniaSharedLib
             {
                 return;
             }
+            // The plan values the service returned are kept with the configuration.
             string sPlanType;
             int nPlanType;
+            string sColdCap;
+            ulong nColdCap;
             if (dicResult.TryGetValue("PlanType", out sPlanType) && Int32.TryParse(sPlanType, out nPlanType))
             {
                 oSettings._OnlineSettings.AccountPlan = (OnlineSettings.PlanType)nPlanType;
+                if (dicResult.TryGetValue("ColdCap", out sColdCap) && UInt64.TryParse(sColdCap, out nColdCap))
+                {
+                    oSettings._OnlineSettings.ColdStorageCapacity = nColdCap;
+                }
                 oSettings.SaveConfig();
             }
             string sGUID;
