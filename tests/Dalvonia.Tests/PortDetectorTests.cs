@@ -43,6 +43,24 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void WithoutStartPortStoresARealPort()
+        {
+            string sCompany = "DalvoniaTest" + Guid.NewGuid().ToString("N");
+            try
+            {
+                Assert.Equal(0, nRunDetector("-regpath", @"HKCU\Software\", "-companyname", sCompany));
+                using (RegistryKey oKey = Registry.CurrentUser.OpenSubKey(@"Software\" + sCompany + @"\Dalvonia"))
+                {
+                    Assert.InRange((int)oKey.GetValue("Port"), 1024, 65535);
+                }
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\" + sCompany, false);
+            }
+        }
+
+        [Fact]
         public void NoArgumentsWritesNothingAndReturnsMinusOne()
         {
             object oBefore = oReadDefaultPort();

@@ -18,7 +18,9 @@ namespace CommunicatorPortDetector
                 return -1;
             }
 
-            int listenPort = 0;
+            // Without -startport the search starts at 1024, the first port above the well-known ones;
+            // port 0 is no port, and a connect to it always fails.
+            int listenPort = 1024;
 
             string regpath = @"HKLM\Software\";
             string regname = @"Port";
