@@ -48,6 +48,18 @@ namespace Dalvonia.Tests
             return oPlugin;
         }
 
+        private static string sMd5(string sPath)
+        {
+            return BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(sPath))).Replace("-", "").ToLower();
+        }
+
+        private static string sFileHash(string sMetadataPath)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            xDoc.Load(sMetadataPath);
+            return xDoc.SelectSingleNode("OnlineApi/GSXml/FileHash").InnerText;
+        }
+
         private static FilesExtensions oRule(bool bStreamable, params string[] arrExtensions)
         {
             FilesExtensions oGroup = new FilesExtensions();
@@ -170,8 +182,9 @@ namespace Dalvonia.Tests
             vSetUp("<CopyBufferSize>256</CopyBufferSize>", false);
             List<string> lstOutcomes = new List<string>();
             FileCompressor oPlugin = oCompressor(lstOutcomes);
+            oPlugin.bCompressOnly = false;
             string sA = sFile("a.txt", 2000);
-            string sB = sFile("b.txt", 2000);
+            string sB = sFile("b.txt", 2000, 'b');
             string sAbortPath = sB;
             oPlugin.ReportedProgressEvent += (s, d, n) => oPlugin.vAbortFile(sAbortPath);
             bool bAborted;
@@ -179,9 +192,12 @@ namespace Dalvonia.Tests
             Assert.Equal("", oPlugin.vProcessFile(new FileInfo(sB), "b", false, out bAborted));
             Assert.False(bAborted);
             Assert.False(File.Exists(Path.Combine(sCache, "b.txt")));
-            // The abort clears the pause, so the next file runs.
+            // The abort clears the pause and ends the aborted file's hash thread, so the next file
+            // runs with a hash of its own.
             sAbortPath = "";
-            Assert.True(File.Exists(oPlugin.vProcessFile(new FileInfo(sB), "b", false, out bAborted)));
+            System.Threading.Tasks.Task<string> oNext = System.Threading.Tasks.Task.Run(() => { bool b; return oPlugin.vProcessFile(new FileInfo(sB), "b", true, out b); });
+            Assert.True(oNext.Wait(20000));
+            Assert.Equal(sMd5(sB), sFileHash(oNext.Result + ".gsxml"));
             Assert.Equal(new[] { "0 a.txt", "0 b.txt" }, lstOutcomes);
         }
 
@@ -215,6 +231,34 @@ namespace Dalvonia.Tests
             Assert.Equal("2", xnlFiles[1].Attributes["Sequence"].Value);
             string sMd5 = BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(sCache, "2")))).Replace("-", "");
             Assert.Equal(sMd5, xnlFiles[1].Attributes["EncryptedFileHash"].Value);
+            // Metadata of a file given without file info: no descriptor is kept under CES.
+            oPlugin.bCompressOnly = false;
+            oPlugin.vProcessFile(new FileInfo(sFile("c.txt", 3000)), "c", true, out bAborted);
+            Assert.Equal("0 c.txt", lstOutcomes[lstOutcomes.Count - 1]);
+        }
+
+        private static CompressorFileInfo oInfo(string sPath, bool bBlockLevel)
+        {
+            return new CompressorFileInfo { sOriginalFilePath = sPath, SourceFileInfo = new FileInfo(sPath), bIsBlockLevel = bBlockLevel };
+        }
+
+        [Fact]
+        public void FileInfoOverloadReportsAFileOnceAndSavesNoDescriptorWithoutItsOwnHash()
+        {
+            vSetUp("", false);
+            List<string> lstOutcomes = new List<string>();
+            FileCompressor oPlugin = oCompressor(lstOutcomes);
+            oPlugin.bCompressOnly = false;
+            bool bAborted;
+            string sSmall = sFile("small.txt", 2000);
+            string sStaged = oPlugin.vProcessFile(oInfo(sSmall, false), "s", true, out bAborted);
+            Assert.Equal(sMd5(sSmall), sFileHash(sStaged + ".gsxml"));
+            // Over 1 MB nothing is hashed: a block-level file's descriptor has no hash, a plain file gets none.
+            sStaged = oPlugin.vProcessFile(oInfo(sFile("big.bin", 1100000), true), "b", true, out bAborted);
+            Assert.Equal("", sFileHash(sStaged + ".gsxml"));
+            sStaged = oPlugin.vProcessFile(oInfo(sFile("plain.bin", 1100000), false), "p", true, out bAborted);
+            Assert.False(File.Exists(sStaged + ".gsxml"));
+            Assert.Equal(new[] { "0 small.txt", "0 big.bin" }, lstOutcomes);
         }
     }
 }

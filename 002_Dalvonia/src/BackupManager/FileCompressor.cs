@@ -371,8 +371,8 @@ namespace Dalvonia.BackupManager
                                 // 1.3 MB/s outside Turbo mode.
                                 ThMonitor();
                                 // Pause and abort both land here. The partial destination is
-                                // closed and deleted, and the hash thread is left waiting on
-                                // mreBufferRead.
+                                // closed and deleted, and the finally below ends the hash thread
+                                // waiting on mreBufferRead.
                                 if (bOperationPaused == true)
                                 {
                                     CoreStaticMembers.ologger.LogToFile("FileCompressor .... VprocessFiles ..... bOperationPaused == TRUE", GenieLog.LogActionStatus.Start, GenieLog.LogActionType.DATA);
@@ -574,6 +574,8 @@ namespace Dalvonia.BackupManager
                     #endregion
                     finally
                     {
+                        // A pause, abort or failure leaves the hash thread waiting for a chunk.
+                        vStopHashThread();
                         if (oFileStrmOutput != null)
                             oFileStrmOutput.Close();
                         if (FileInputStream != null)
@@ -641,6 +643,8 @@ namespace Dalvonia.BackupManager
                         sDestinationFile = System.IO.Path.Combine(sDestinationFolderPath, bPreserveSourceFileName ? fsiSourceFile.Name : sDestinationPath + (!string.IsNullOrEmpty(file.sCustomExtension) ? file.sCustomExtension : fsiSourceFile.Extension));
                         if (fsiSourceFile.Length > 1048576)
                         {
+                            // Nothing is hashed here, so the descriptor carries no hash of an earlier file.
+                            sHash = String.Empty;
                             if (bGenerateMetaData)
                             {
                                 bool zBIsColdStorage = false;
@@ -678,7 +682,6 @@ namespace Dalvonia.BackupManager
                             else
                                 FileProcessingCompletedEvent(fsiSourceFile.FullName, DalvoniaErrorCodes.Success, false);
                             System.IO.File.Create(sDestinationFile).Close();
-                            FileProcessingCompletedEvent(fsiSourceFile.FullName, DalvoniaErrorCodes.Success, false);
                             bAborted = false;
                             return sDestinationFile;
                         }
@@ -1017,6 +1020,8 @@ namespace Dalvonia.BackupManager
                     #endregion
                     finally
                     {
+                        // A pause, abort or failure leaves the hash thread waiting for a chunk.
+                        vStopHashThread();
                         if (fsOutput != null)
                             fsOutput.Close();
                         if (FileInputStream != null)
@@ -1428,6 +1433,8 @@ namespace Dalvonia.BackupManager
                     #endregion
                     finally
                     {
+                        // A pause, abort or failure leaves the hash thread waiting for a chunk.
+                        vStopHashThread();
                         if (fsOutput != null)
                             fsOutput.Close();
                         if (InputFile != null)
@@ -1809,18 +1816,25 @@ namespace Dalvonia.BackupManager
                         }
                         FileProcessingCompletedEvent(fsiSourceFile.FullName, DalvoniaErrorCodes.FileNotFound, false);
                         CoreStaticMembers.ologger.LogException("Exception while Copying File: " + fsiSourceFile.FullName + IOEx.Message, IOEx);
+                        if (oFileStrmOutput != null)
+                            oFileStrmOutput.Close();
+                        vDeleteFailedFile(sDestinationFile);
                         bAborted = false;
                     }
                     catch (Exception ex)
                     {
                         FileProcessingCompletedEvent(fsiSourceFile.FullName, DalvoniaErrorCodes.ExceptionOccurred, false);
                         CoreStaticMembers.ologger.LogException("Exception while Copying File: " + fsiSourceFile.FullName + ex.Message, ex);
-
+                        if (oFileStrmOutput != null)
+                            oFileStrmOutput.Close();
+                        vDeleteFailedFile(sDestinationFile);
                         bAborted = false;
                     }
                     #endregion
                     finally
                     {
+                        // A pause, abort or failure leaves the hash thread waiting for a chunk.
+                        vStopHashThread();
                         if (oFileStrmOutput != null)
                             oFileStrmOutput.Close();
                         if (FileInputStream != null)
@@ -1864,7 +1878,7 @@ namespace Dalvonia.BackupManager
                 oFlags.IsHybrid = Settings.GetInstance()._Configurations.EnbaleHybridBackup;
                 if (ExtraFileInfo != null)
                 {
-                    bIsBlockFile = !oFlags.IsBlockLevel;
+                    bIsBlockFile = ExtraFileInfo.bIsBlockLevel;
                 }
                 #endregion
                 XmlDocument oDocument = new XmlDocument();
@@ -1986,8 +2000,7 @@ namespace Dalvonia.BackupManager
                 oFileElement.AppendChild(oTempElement);
                 oOnlineFile.CallBackPath = fsiSourceFile.FullName;
                 #endregion
-                // Block-level flags are set only here, after the earlier read of IsBlockLevel, so
-                // that earlier read sees the defaults.
+                // Block-level flags come from the caller's file info.
                 if (ExtraFileInfo != null)
                 {
                     oFlags.IsBlockLevel = ExtraFileInfo.bIsBlockLevel;
@@ -2057,7 +2070,7 @@ namespace Dalvonia.BackupManager
                 if (Settings.GetInstance()._DalvoniaCESConfig.CESEnabled)
                 {
                     bool AcceptMetaDataPackageFlag = true;
-                    if (!ExtraFileInfo.bIsBlockLevel && !ExtraFileInfo.bIsBlockSource)
+                    if (ExtraFileInfo == null || (!ExtraFileInfo.bIsBlockLevel && !ExtraFileInfo.bIsBlockSource))
                     {
                         AcceptMetaDataPackageFlag = false;
                     }
@@ -2181,6 +2194,21 @@ namespace Dalvonia.BackupManager
                 }
                 mreHashCalculated.Set();
             }
+        }
+
+        /// <summary>
+        /// Ends a hash thread that a copy left waiting for its next chunk: it is handed a final
+        /// block and joined, and the partial hash it stores is cleared, so it cannot take the next
+        /// file's chunk signal. A thread that already ended is left alone.
+        /// </summary>
+        private void vStopHashThread()
+        {
+            if (oHashClculatorThread == null || !oHashClculatorThread.IsAlive)
+                return;
+            bIsFinalBlock = true;
+            mreBufferRead.Set();
+            oHashClculatorThread.Join();
+            sHash = String.Empty;
         }
 
         /// <summary>
@@ -2384,12 +2412,20 @@ namespace Dalvonia.BackupManager
             {
                 FileProcessingCompletedEvent(sFilePath, DalvoniaErrorCodes.FileNotFound, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + IOEx.Message, IOEx);
+                // The temp output is the caller's only on success: here it is closed and removed.
+                if (oCompressedFileStrm != null)
+                    oCompressedFileStrm.Close();
+                vDeleteFailedFile(sTempEncryptedFile);
                 return null;
             }
             catch (Exception ex)
             {
                 FileProcessingCompletedEvent(sFilePath, DalvoniaErrorCodes.ExceptionOccurred, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + ex.Message, ex);
+                // The temp output is the caller's only on success: here it is closed and removed.
+                if (oCompressedFileStrm != null)
+                    oCompressedFileStrm.Close();
+                vDeleteFailedFile(sTempEncryptedFile);
                 return null;
             }
             #endregion
@@ -2529,12 +2565,20 @@ namespace Dalvonia.BackupManager
             {
                 FileProcessingCompletedEvent(sFilePath, DalvoniaErrorCodes.FileNotFound, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + IOEx.Message, IOEx);
+                // The temp output is the caller's only on success: here it is closed and removed.
+                if (oCompressedFileStrm != null)
+                    oCompressedFileStrm.Close();
+                vDeleteFailedFile(sTempEncryptedFile);
                 return null;
             }
             catch (Exception ex)
             {
                 FileProcessingCompletedEvent(sFilePath, DalvoniaErrorCodes.ExceptionOccurred, false);
                 CoreStaticMembers.ologger.LogException("Exception while Copying File: " + sFilePath + ex.Message, ex);
+                // The temp output is the caller's only on success: here it is closed and removed.
+                if (oCompressedFileStrm != null)
+                    oCompressedFileStrm.Close();
+                vDeleteFailedFile(sTempEncryptedFile);
                 return null;
             }
             #endregion
