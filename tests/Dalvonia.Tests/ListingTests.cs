@@ -1,4 +1,6 @@
 using System.Text.RegularExpressions;
+using Dalvonia.InvisibleConfig;
+using DalvoniaSharedLib;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -59,6 +61,13 @@ namespace Dalvonia.Tests
                 Assert.Equal(0, nItems(sOut));
                 Assert.Equal(1, TestRun.nRunRequest(oService.sDir, "listversions", "<root><list><path>/home/me/docs/x.txt</path></list></root>", out sOut));
                 Assert.Contains("PathNotFound (120)", sOut);
+                // The same handler answers a later request with that request's outcome alone.
+                InvisibleListVersions oVersions = new InvisibleListVersions();
+                oVersions.ListFiles("<root><list><path>/home/me/docs/x.txt</path></list></root>");
+                InvisibleListVersions.ListResponse oResponse = oVersions.ListFiles("<root><list><path>/home/me/docs/a.txt</path></list></root>");
+                Assert.Equal(DalvoniaErrorCodes.NoError, oResponse.ErrorCode);
+                Assert.Equal("", oResponse.ErrorMessage);
+                Assert.Contains("<version_number>1</version_number>", oResponse.ItemsXML);
             }
         }
 

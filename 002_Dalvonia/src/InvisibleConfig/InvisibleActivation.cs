@@ -70,12 +70,12 @@ namespace Dalvonia.InvisibleConfig
         public DalvoniaErrorCodes ActivateMachine(string xml)
         {
             ParseRequest(xml);
+            _lastActivationError = DalvoniaErrorCodes.NoError;
 
             // The account token is passed twice, for the same email-and-password pair used at
             // activation.
             _activationManager.GetServerURL(AccountToken, AccountToken, "");
-            // _lastActivationError only changes if an event fires during the call. A default of
-            // zero equals NoError only if the enum's zero member is NoError.
+            // _lastActivationError, cleared above, only changes if an event fires during the call.
             if (_lastActivationError != DalvoniaErrorCodes.NoError)
             {
                 return _lastActivationError;

@@ -199,17 +199,18 @@ namespace Dalvonia.InvisibleConfig
                 return PolicyErrors.DataChanged;
             }
 
-            // Counts are compared first because Except only finds new items missing from the saved
-            // list; a saved item missing from the new list is caught only when the counts also
-            // differ.
+            // Except only finds items of its first list missing from the second, so it runs both
+            // ways: a saved item missing from the new list is a change even when the counts match.
             if (NewDsObj.InstantPaths.Count() != SavedDsObj.InstantPaths.Count() 
-                || NewDsObj.InstantPaths.Except(SavedDsObj.InstantPaths).Any())
+                || NewDsObj.InstantPaths.Except(SavedDsObj.InstantPaths).Any()
+                || SavedDsObj.InstantPaths.Except(NewDsObj.InstantPaths).Any())
             {
                 return PolicyErrors.DataChanged;
             }
 
             if (NewDsObj.ColdPaths.Count() != SavedDsObj.ColdPaths.Count()
-                || NewDsObj.ColdPaths.Except(SavedDsObj.ColdPaths).Any())
+                || NewDsObj.ColdPaths.Except(SavedDsObj.ColdPaths).Any()
+                || SavedDsObj.ColdPaths.Except(NewDsObj.ColdPaths).Any())
             {
                 return PolicyErrors.DataChanged;
             }

@@ -57,9 +57,9 @@ namespace Dalvonia.InvisibleConfig
         }
 
         /// <summary>
-        /// Throws on a bad request or when device information cannot be loaded. The error fields
-        /// are read right after GetFilesList returns, so the response reflects only what the
-        /// handlers set during that call.
+        /// Throws on a bad request or when device information cannot be loaded. The fields are
+        /// cleared first and read right after GetFilesList returns, so the response reflects only
+        /// what the handlers set during that call.
         /// </summary>
         public ListResponse ListFiles(string request)
         {
@@ -68,6 +68,9 @@ namespace Dalvonia.InvisibleConfig
             if (args == null)
                 throw new Exception("Invalid Request");
 
+            _items = null;
+            _errorCode = DalvoniaErrorCodes.NoError;
+            _errorMessage = "";
             MachineInfo machineINFO = new MachineInfo();
             if (!machineINFO.bloadMachineInfoFromDisk())
             {

@@ -47,8 +47,9 @@ namespace Dalvonia.InvisibleConfig
         }
 
         /// <summary>
-        /// Throws on a bad request or when device information cannot be loaded. The fields read
-        /// after vSendOnlineHandlerRequest hold whatever the handlers set during that call.
+        /// Throws on a bad request or when device information cannot be loaded. The fields are
+        /// cleared first, so those read after vSendOnlineHandlerRequest hold only what the
+        /// handlers set during that call.
         /// </summary>
         public ListResponse ListFiles(string request)
         {
@@ -57,6 +58,9 @@ namespace Dalvonia.InvisibleConfig
             if (args == null)
                 throw new Exception("Invalid Request");
 
+            _items = null;
+            _errorCode = DalvoniaErrorCodes.NoError;
+            _errorMessage = "";
             MachineInfo machineINFO = new MachineInfo();
             if (!machineINFO.bloadMachineInfoFromDisk())
             {
