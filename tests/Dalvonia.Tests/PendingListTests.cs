@@ -168,6 +168,11 @@ namespace Dalvonia.Tests
             Assert.False(oRules.DicStreamRulesExtensions[FilesExtensionsTypes.Custom].bIsStreamable);
             Assert.Empty(oRules.DicStreamRulesExtensions[FilesExtensionsTypes.Music].lstExtensions);
             Assert.Same(oRules.DicStreamRulesExtensions[FilesExtensionsTypes.Misc], FilesExtensions.oSearchForExtensionOnFilesLists(".Rar", oRules.DicStreamRulesExtensions));
+            // A reload on the same handler takes the lists anew.
+            Settings.GetInstance()._Configurations.NonCompArchives = "tar";
+            oRules.vLoadStreamRules();
+            Assert.Equal(new[] { "tar" }, oRules.DicStreamRulesExtensions[FilesExtensionsTypes.Misc].lstExtensions);
+            Assert.Contains("cr2", Settings.GetInstance().lstRWAImagesExtensions);
         }
 
         [Fact]

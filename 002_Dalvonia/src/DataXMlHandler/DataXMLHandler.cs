@@ -283,8 +283,7 @@ namespace Dalvonia.DataXMlHandler
                     // lowering case, unlike the two sets above.
                     this.oSettings.lstRWAImagesExtensions.Add(e);
                 }
-                // An empty set is never stored, so an entry from an earlier load stays in place
-                // rather than being cleared.
+                // An empty set is never stored.
                 if (rawThumbs.lstExtensions.Count > 0)
                     DicStreamRulesExtensions[rawThumbs.enumExtensiontype] = rawThumbs;
             }
@@ -295,9 +294,10 @@ namespace Dalvonia.DataXMlHandler
 
         public void vLoadStreamRules()
         {
-            // Reset on every load so RAW extensions from a previous load do not pile up. Both
-            // branches below fill it again through LoadThumbsRules.
+            // Reset on every load so RAW extensions and rules from a previous load do not pile up
+            // or make the Adds below throw. Both branches below fill them again.
             oSettings.lstRWAImagesExtensions = new List<string>();
+            DicStreamRulesExtensions.Clear();
             try
             {
                 // When the non-compression lists load, stream rules come from the settings and the
