@@ -105,6 +105,11 @@ namespace Dalvonia
         private XmlDocument _settingsDoc = null;
         private XmlDocument[] _ActionsDocs = null;
         private DalvoniaErrorCodes _lastErrorCode;
+        /// <summary>
+        /// Resends of the current page since its last successful reply, and the most there may be.
+        /// </summary>
+        private int _nResends = 0;
+        private const int nMaxResends = 5;
 
         #region Constructors and public methods
 
@@ -206,11 +211,14 @@ namespace Dalvonia
             _MarkerID = 0;
             _nTotalFilesProcessed = 0;
             _LastSentProgressDate = DateTime.MinValue;
+            _nResends = 0;
             _RestoreWorker = worker;
             _ListfilesRequest = new Dictionary<string, bool>();
 
-            // Subscribes each time it is called. The handlers are not removed here, so calling
-            // this again on the same manager adds a second subscription.
+            // A fresh online manager and resend delegate for each call, so calling this again on the
+            // same instance still holds one subscription of each handler.
+            oBririRo = new DalvoniaOnlineManager();
+            _delSendReq = null;
             oBririRo.MetaFunctionCompleteEvent += oBririRo_MetaFunctionCompleteEvent;
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
             _delSendReq += new SendRequestDel(vSendOnlineHandlerRequestWithType);
@@ -223,15 +231,16 @@ namespace Dalvonia
                     _filesToAbort = new List<string>();
             }
 
-            // Keyed by path, so a path listed twice, or by two machines, is requested once. Both
-            // dictionaries are declared outside the machine loop, so entries from earlier machines
-            // stay in them.
+            // Keyed by path, so a path listed twice for a machine is requested once. Both are
+            // emptied for each machine, so its requests carry only its own items.
             Dictionary<string, bool> folders = new Dictionary<string, bool>();
             Dictionary<string, bool> files = new Dictionary<string, bool>();
 
 
             foreach (var item in machinesList)
             {
+                folders.Clear();
+                files.Clear();
                 // Each machine starts as not succeeded. If its folder dictionary is empty, line
                 // 229 sets it to succeeded before files are listed.
                 _bLastResultSuccess = false;
@@ -269,11 +278,11 @@ namespace Dalvonia
                         // The dictionary value marks whether the entry is a folder. The request
                         // XML relies on it to decide how to hash the path.
                         files[ri.Path] = ri.Folder;//false for files
-                        // Keyed by the hash of the path as the user selected it. This must match
-                        // the hash of the path the server returns for the replacement name to
-                        // apply.
+                        // Keyed by the hash of the path in the server's form (forward slashes, no
+                        // drive colon, as the request sends it), which the returned path must
+                        // match for the replacement name to apply.
                         if (!string.IsNullOrEmpty(ri.AlternativeName))
-                            AlternativeNames[Platform.ComputeHash(ri.Path)] = ri.AlternativeName;
+                            AlternativeNames[Platform.ComputeHash(ri.Path.Replace('\\', '/').Replace(":", ""))] = ri.AlternativeName;
                     }
                 }
                 int nProcessedFolders = 0;
@@ -396,12 +405,29 @@ namespace Dalvonia
 
         /// <summary>
         /// Retries the same request, with the same page and marker, on a thread-pool thread.
-        /// Nothing counts the retries, so repeated errors keep resending.
         /// </summary>
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             if (_info != null)
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                vResendRequest(errorCode);
+        }
+
+        /// <summary>
+        /// Resends the current page, with the same Index and MarkerID, after an error or an
+        /// unusable reply. After nMaxResends resends of one page in a row the batch ends as failed
+        /// with eError, which the waiting GetVersionsList raises as eventDownloadListFilesError.
+        /// </summary>
+        private void vResendRequest(DalvoniaErrorCodes eError)
+        {
+            if (_nResends >= nMaxResends)
+            {
+                _lastErrorCode = eError;
+                _bLastResultSuccess = false;
+                _batchCompleteEvent.Set();
+                return;
+            }
+            _nResends++;
+            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
         }
 
         /// <summary>
@@ -484,7 +510,7 @@ namespace Dalvonia
                     if (eErrorCode != DalvoniaErrorCodes.ERR_SUCCESS)
                     {
                         if (_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                            vResendRequest(eErrorCode);
                         return;
                     }
                 }
@@ -499,7 +525,7 @@ namespace Dalvonia
                     {
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed to get MarkerIDNode for restore, the ID was not found in the response");
                         if (_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                            vResendRequest(DalvoniaErrorCodes.GeneralError);
                         return;
                     }
                     try
@@ -515,7 +541,7 @@ namespace Dalvonia
                         // the previous marker.
                         if (_info != null)
                         {
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                            vResendRequest(DalvoniaErrorCodes.GeneralError);
                             return;
                         }
                     }
@@ -532,7 +558,7 @@ namespace Dalvonia
                     {
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed to get JobID for cold storage restore, the ID was not found in the response");
                         if (_info != null)
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                            vResendRequest(DalvoniaErrorCodes.GeneralError);
                         return;
                     }
 
@@ -549,7 +575,7 @@ namespace Dalvonia
                 {
                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Malformed incomplete Files xml node in response");
                     if (_info != null)
-                        _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                        vResendRequest(DalvoniaErrorCodes.GeneralError);
                     return;
                 }
 
@@ -568,7 +594,7 @@ namespace Dalvonia
                 {
                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed getting files node list, possible xml malformation");
                     if (_info != null)
-                        _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                        vResendRequest(DalvoniaErrorCodes.GeneralError);
                     return;
                 }
                 // Cleared before this page's files are parsed, so the next request's Skip list
@@ -802,12 +828,17 @@ namespace Dalvonia
                             }
                             else
                             {
-                                // Cold-storage entries skip this check and always replace the
-                                // queued item.
-                                if (!_RestoreWorker.bIsColdStorageRestore && !String.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(randItemHash).FilePath))
+                                // A queued path is kept when no dates were compared above; after
+                                // the comparison this version is the newer one and replaces it.
+                                // Cold-storage entries always replace the queued item.
+                                RestoreFileInfoItem oQueued = _RestoreWorker.GetItemInRestoreListByID(randItemHash);
+                                if (!_RestoreWorker.bIsColdStorageRestore && !String.IsNullOrEmpty(oQueued.FilePath) && (ModDate <= 0 || BackupDate <= 0))
                                 {
                                     continue;
                                 }
+                                // A replaced item leaves the totals.
+                                _RestoreWorker.nTotalCopySize -= oQueued.FileSizeFlat;
+                                _RestoreWorker.nTotalDownloadSize -= oQueued.FileSizeCompressed;
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(randItemHash, ritem, true);
 
                                 if (_RestoreWorker.VerifyFileDownload(ref ritem, false) != DalvoniaErrorCodes.ERR_SUCCESS)
@@ -860,6 +891,7 @@ namespace Dalvonia
                     // Requests the next page of the same batch. The batch event stays unset, so
                     // the caller keeps waiting.
                     _Index++;
+                    _nResends = 0;
                     _delSendReq.BeginInvoke(_info, _isFolder, null, null);
                     return;
                 }
@@ -868,6 +900,7 @@ namespace Dalvonia
                 // once every page has been parsed.
                 _lastErrorCode = DalvoniaErrorCodes.ERR_SUCCESS;
                 _bLastResultSuccess = true;
+                _nResends = 0;
                 _batchCompleteEvent.Set();
             }
             catch (Exception ex)
@@ -876,7 +909,7 @@ namespace Dalvonia
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Resturned xml: " + sMetaActionResult, GenieLog.LogActionStatus.WARNING, GenieLog.LogActionType.Security);
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Exception message: " + ex.Message);
                 // A reply that cannot be parsed is re-requested with unchanged page and marker.
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                vResendRequest(DalvoniaErrorCodes.GeneralError);
             }
         }
 

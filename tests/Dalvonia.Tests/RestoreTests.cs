@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Dalvonia.RestoreManager;
+using DalvoniaSharedLib;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -71,6 +72,10 @@ namespace Dalvonia.Tests
                 Assert.Equal(1, oService.oHost.nRequests);
                 Assert.Equal(0, nRestore(oService, sRequest("", sItems + "<item path='/d/f9' folder='1'/>"), out sOut));
                 Assert.Equal(3, oService.oHost.nRequests);
+                // A second source machine's request carries its own folder alone.
+                Assert.Equal(0, nRestore(oService, "<root><restore folder='/tmp/restored'><machine guid='GUID-1'>" + sItems
+                    + "</machine><machine guid='GUID-2'><item path='/d/f9' folder='1'/></machine></restore></root>", out sOut));
+                Assert.Equal(5, oService.oHost.nRequests);
             }
         }
 
@@ -95,15 +100,56 @@ namespace Dalvonia.Tests
         [Fact]
         public void DeletedFilesNeedRestoreDeletedAndReplacementNamesApply()
         {
-            using (OnlineTestService oService = new OnlineTestService(sFiles("/d/gone", 1, "256") + sFiles("/d/kept", 1), true))
+            using (OnlineTestService oService = new OnlineTestService(sFiles("/d/gone", 1, "256") + sFiles("/d/kept", 1) + sFiles("C/d/w", 1), true))
             {
                 string sOut;
                 string sItems = "<item path='/d/gone/f0.txt'/><item path='/d/kept/f0.txt' name='renamed.txt'/>";
                 Assert.Equal(0, nRestore(oService, sRequest("", sItems), out sOut));
                 Assert.Contains("files=1 ", sOut);
                 Assert.Contains("/d/kept/renamed.txt\t10\t/tmp/restored/d/kept/renamed.txt", sOut);
-                Assert.Equal(0, nRestore(oService, sRequest("restore_deleted='1'", sItems), out sOut));
+                Assert.Equal(0, nRestore(oService, sRequest("restore_deleted='1'", sItems + "<item path='C:\\d\\w\\f0.txt' name='win.txt'/>"), out sOut));
                 Assert.Contains("/d/gone/f0.txt", sOut);
+                // A Windows path is renamed as the service names it: forward slashes, no drive colon.
+                Assert.Contains("C/d/w/win.txt\t10\t", sOut);
+            }
+        }
+
+        [Fact]
+        public void TheNewerOfTwoVersionsIsRestoredWhicheverArrivesFirst()
+        {
+            // Version 2 carries the older dates, and the service lists it first.
+            using (OnlineTestService oService = new OnlineTestService(OnlineTestService.sFile("/d/v/a.txt", "0", nDate + 100, nDate), true))
+            {
+                string sOut;
+                Assert.Equal(0, nRestore(oService, sRequest("", "<item path='/d/v' folder='1'/>"), out sOut));
+                Assert.Contains("/d/v/a.txt\t10\t", sOut);
+                Assert.Contains("files=1 copySize=10 downloadSize=5 ", sOut);
+            }
+        }
+
+        [Fact]
+        public void ASecondListingOnTheSameListerParsesEachReplyOnce()
+        {
+            using (OnlineTestService oService = new OnlineTestService(sFiles("/d/docs", 2), true))
+            {
+                ListVersionsForDownload oLister = new ListVersionsForDownload();
+                oLister.SetSettings(Settings.GetInstance());
+                int nProgress = 0;
+                oLister.eventDownloadListFilesProgress += delegate { nProgress++; };
+                oLister.eventDownloadListFilesError += delegate { };
+                oLister.eventDownloadListFilesComplete += delegate { };
+                MachineInfo oInfo = new MachineInfo();
+                Assert.True(oInfo.bloadMachineInfoFromDisk());
+                int[] arrProgress = new int[2];
+                for (int nRun = 0; nRun < 2; nRun++)
+                {
+                    nProgress = 0;
+                    RestoreWorkers oWorker = RestoreWorkers.oParseRequest(sRequest("", "<item path='/d/docs' folder='1'/>"), oInfo);
+                    oLister.GetVersionsList(oInfo, oWorker.dicSourceMachines, oWorker);
+                    Assert.Equal(2, oWorker.lstGetRestoreList().Count);
+                    arrProgress[nRun] = nProgress;
+                }
+                Assert.Equal(arrProgress[0], arrProgress[1]);
             }
         }
 
@@ -116,6 +162,14 @@ namespace Dalvonia.Tests
                 Assert.Equal(0, nRestore(oService, sRequest("", "<item path='/d/docs' folder='1'/>"), out sOut));
                 Assert.Contains("files=2 ", sOut);
                 Assert.Equal(3, oService.oHost.nRequests);
+            }
+            // A service that keeps failing is given up after five resends, with its error.
+            using (OnlineTestService oService = new OnlineTestService(sFiles("/d/docs", 2), true, "failNext='100'"))
+            {
+                string sOut;
+                Assert.Equal(1, nRestore(oService, sRequest("", "<item path='/d/docs' folder='1'/>"), out sOut));
+                Assert.Contains("result=GeneralError (1)", sOut);
+                Assert.Equal(6, oService.oHost.nRequests);
             }
         }
 
