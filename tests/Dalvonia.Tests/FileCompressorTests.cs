@@ -92,8 +92,7 @@ namespace Dalvonia.Tests
             }
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(sZip + ".gsxml");
-            string sMd5 = BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(sText))).Replace("-", "").ToLower();
-            Assert.Equal(sMd5, xDoc.SelectSingleNode("OnlineApi/GSXml/FileHash").InnerText);
+            Assert.Equal(sMd5(sText), xDoc.SelectSingleNode("OnlineApi/GSXml/FileHash").InnerText);
             Assert.Equal("3", xDoc.SelectSingleNode("OnlineApi/GSXml/Flags").InnerText);
             // A file of 1024 bytes or less is zipped yet flagged as not compressed.
             xDoc.Load(Directory.GetFiles(sCache, "*.log.gsxml")[0]);
@@ -229,8 +228,7 @@ namespace Dalvonia.Tests
             XmlNodeList xnlFiles = xDoc.SelectNodes("CESMetaData/File");
             Assert.Equal(2, xnlFiles.Count);
             Assert.Equal("2", xnlFiles[1].Attributes["Sequence"].Value);
-            string sMd5 = BitConverter.ToString(MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(sCache, "2")))).Replace("-", "");
-            Assert.Equal(sMd5, xnlFiles[1].Attributes["EncryptedFileHash"].Value);
+            Assert.Equal(sMd5(Path.Combine(sCache, "2")).ToUpper(), xnlFiles[1].Attributes["EncryptedFileHash"].Value);
             // Metadata of a file given without file info: no descriptor is kept under CES.
             oPlugin.bCompressOnly = false;
             oPlugin.vProcessFile(new FileInfo(sFile("c.txt", 3000)), "c", true, out bAborted);
