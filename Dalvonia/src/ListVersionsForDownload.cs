@@ -241,8 +241,8 @@ namespace Dalvonia
             {
                 folders.Clear();
                 files.Clear();
-                // Each machine starts as not succeeded. If its folder dictionary is empty, line
-                // 229 sets it to succeeded before files are listed.
+                // Each machine starts as not succeeded. If its folder dictionary is empty, the
+                // check after the folder loop sets it to succeeded before files are listed.
                 _bLastResultSuccess = false;
                 _sourceMachineGUID = item.Key;
                 _sourceMachineFlags = item.Value.MachineFlags;
@@ -655,8 +655,8 @@ namespace Dalvonia
                             ritem.DownloadURL = _DownloadURL;
                             // This hash identifies the file in the restore and delta lists. It is
                             // computed before any replacement name is applied.
-                            ulong randItemHash = Platform.ComputeHash(ritem.FilePath);
-                            if (AlternativeNames.ContainsKey(randItemHash) && !_RestoreWorker.bIsColdStorageRestore)
+                            ulong itemHash = Platform.ComputeHash(ritem.FilePath);
+                            if (AlternativeNames.ContainsKey(itemHash) && !_RestoreWorker.bIsColdStorageRestore)
                             {
                                 //alternative name is in effect, replace the file name
                                 int lastIndex = ritem.FilePath.LastIndexOf('/');
@@ -665,11 +665,11 @@ namespace Dalvonia
                                     // Keeps the directory and swaps only the file name. Example:
                                     // "C/Docs/a.txt" with the replacement "b.txt" becomes
                                     // "C/Docs/b.txt".
-                                    ritem.FilePath = ritem.FilePath.Substring(0, lastIndex + 1) + AlternativeNames[randItemHash];
+                                    ritem.FilePath = ritem.FilePath.Substring(0, lastIndex + 1) + AlternativeNames[itemHash];
                                 }
                                 else
                                     // path has no directory, use the alternative name alone
-                                    ritem.FilePath = AlternativeNames[randItemHash];
+                                    ritem.FilePath = AlternativeNames[itemHash];
                                 //replace doubled / if they appear
                                 ritem.FilePath = ritem.FilePath.Replace("//", "/");
                             }
@@ -714,7 +714,7 @@ namespace Dalvonia
 
                                 //skip files which are already in queue, this will be the case for intelli restore 
                                 //with multiple  files with same path 
-                                RestoreFileInfoItem item = _RestoreWorker.GetItemInRestoreListByID(randItemHash);
+                                RestoreFileInfoItem item = _RestoreWorker.GetItemInRestoreListByID(itemHash);
                                 // When several versions share a path, the queued one is kept if it
                                 // is newer by the selected date. Otherwise the newer one read here
                                 // goes on to replace it.
@@ -771,11 +771,11 @@ namespace Dalvonia
                                     {
                                         // A path already queued for this hash means the entry was
                                         // handled before, so it is skipped and not counted twice.
-                                        if (!String.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(randItemHash).FilePath))
+                                        if (!String.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(itemHash).FilePath))
                                         {
                                             continue;
                                         }
-                                        _RestoreWorker.AddOrUpdateItemInRestoreList(randItemHash, ritem, true);
+                                        _RestoreWorker.AddOrUpdateItemInRestoreList(itemHash, ritem, true);
                                         if (_RestoreWorker.VerifyFileDownload(ref ritem, false) != DalvoniaErrorCodes.ERR_SUCCESS)
                                             AddToAbortList(_tempIDString);
                                         else if (_RestoreWorker.VerifyHybridLocation(ref ritem) != DalvoniaErrorCodes.ERR_SUCCESS)
@@ -785,8 +785,8 @@ namespace Dalvonia
                                     {
                                         // Block files use the hash of the decimal text of the path
                                         // hash, a key separate from the block source stored under
-                                        // randItemHash.
-                                        ulong hashid = Platform.ComputeHash(randItemHash.ToString());
+                                        // itemHash.
+                                        ulong hashid = Platform.ComputeHash(itemHash.ToString());
                                         if (!String.IsNullOrEmpty(_RestoreWorker.GetItemInRestoreListByID(hashid).FilePath))
                                         {
                                             continue;
@@ -799,10 +799,10 @@ namespace Dalvonia
                                     }
                                     #region delta item additional initialization procedures
 
-                                    // Both halves of a delta pair go under randItemHash, so the
+                                    // Both halves of a delta pair go under itemHash, so the
                                     // block source and the block file meet in one DeltaItem
                                     // whichever arrives first.
-                                    RestoreWorkers.DeltaItem delta = _RestoreWorker.GetItemFromDeltaListByID(randItemHash);
+                                    RestoreWorkers.DeltaItem delta = _RestoreWorker.GetItemFromDeltaListByID(itemHash);
                                     if (delta == null)
                                     {
                                         delta = new RestoreWorkers.DeltaItem();
@@ -817,7 +817,7 @@ namespace Dalvonia
                                         delta.HasBlockItem = true;
                                     }
 
-                                    _RestoreWorker.AddOrUpdateItemInDeltaList(randItemHash, delta, true);
+                                    _RestoreWorker.AddOrUpdateItemInDeltaList(itemHash, delta, true);
                                     #endregion
                                 }
                                 catch (Exception exm)
@@ -831,7 +831,7 @@ namespace Dalvonia
                                 // A queued path is kept when no dates were compared above; after
                                 // the comparison this version is the newer one and replaces it.
                                 // Cold-storage entries always replace the queued item.
-                                RestoreFileInfoItem oQueued = _RestoreWorker.GetItemInRestoreListByID(randItemHash);
+                                RestoreFileInfoItem oQueued = _RestoreWorker.GetItemInRestoreListByID(itemHash);
                                 if (!_RestoreWorker.bIsColdStorageRestore && !String.IsNullOrEmpty(oQueued.FilePath) && (ModDate <= 0 || BackupDate <= 0))
                                 {
                                     continue;
@@ -839,7 +839,7 @@ namespace Dalvonia
                                 // A replaced item leaves the totals.
                                 _RestoreWorker.nTotalCopySize -= oQueued.FileSizeFlat;
                                 _RestoreWorker.nTotalDownloadSize -= oQueued.FileSizeCompressed;
-                                _RestoreWorker.AddOrUpdateItemInRestoreList(randItemHash, ritem, true);
+                                _RestoreWorker.AddOrUpdateItemInRestoreList(itemHash, ritem, true);
 
                                 if (_RestoreWorker.VerifyFileDownload(ref ritem, false) != DalvoniaErrorCodes.ERR_SUCCESS)
                                     AddToAbortList(_tempIDString);

@@ -537,9 +537,9 @@ namespace Dalvonia.DataXMlHandler
                         zDataobjs.Add(zObj);
                         m_rules.Add(ri);
                     }
-                    catch (Exception ex1)
+                    catch (Exception ex)
                     {
-                        CoreStaticMembers.ologger.LogToFile("DataXMLHandler --- vGenerateRulesFromDataXMl Exception on one of the DataXML Tags ::: " + ex1.Message, GenieLog.LogActionStatus.Fail, GenieLog.LogActionType.Error);
+                        CoreStaticMembers.ologger.LogToFile("DataXMLHandler --- vGenerateRulesFromDataXMl Exception on one of the DataXML Tags ::: " + ex.Message, GenieLog.LogActionStatus.Fail, GenieLog.LogActionType.Error);
                         continue;
                     }
                 }

@@ -285,13 +285,13 @@ namespace Dalvonia.InvisibleConfig
                 case DalvoniaErrorCodes.ComputerAddedToOfflineEmptyBackup:
                     try
                     {
-                        string strColdSize = param["PlanType"];
+                        string strPlanType = param["PlanType"];
                         OnlineSettings.PlanType planType = OnlineSettings.PlanType.Encrypted;
-                        if (!String.IsNullOrEmpty(strColdSize))
+                        if (!String.IsNullOrEmpty(strPlanType))
                         {
                             try
                             {
-                                planType = (OnlineSettings.PlanType)Convert.ToInt32(strColdSize);
+                                planType = (OnlineSettings.PlanType)Convert.ToInt32(strPlanType);
                             }
                             catch (Exception e)
                             {
@@ -352,13 +352,13 @@ namespace Dalvonia.InvisibleConfig
                                 {
                                     string defComputerName = param["defCompName"];
 
-                                    string strColdSize1 = param["defBackupSizeCold"];
+                                    string strDefSize = param["defBackupSizeCold"];
                                     ulong defColdSize = 0;
-                                    if (!String.IsNullOrEmpty(strColdSize1))
+                                    if (!String.IsNullOrEmpty(strDefSize))
                                     {
                                         try
                                         {
-                                            defColdSize = Convert.ToUInt64(strColdSize1);
+                                            defColdSize = Convert.ToUInt64(strDefSize);
                                         }
                                         catch (Exception e)
                                         {
@@ -369,13 +369,13 @@ namespace Dalvonia.InvisibleConfig
                                     int editionMode = Convert.ToInt32((String)Settings.GetInstance().GetValue("AppConfig:EditionMode", Settings.SettingsType.Local));
                                     if (editionMode == EditionMode.EditionMode_Plus)
                                     {
-                                        strColdSize1 = param["defBackupSize"];
+                                        strDefSize = param["defBackupSize"];
                                         ulong defBackupSize = 0;
-                                        if (!String.IsNullOrEmpty(strColdSize1))
+                                        if (!String.IsNullOrEmpty(strDefSize))
                                         {
                                             try
                                             {
-                                                defBackupSize = Convert.ToUInt64(strColdSize1);
+                                                defBackupSize = Convert.ToUInt64(strDefSize);
                                             }
                                             catch (Exception e)
                                             {
@@ -384,17 +384,17 @@ namespace Dalvonia.InvisibleConfig
                                         }
                                     }
 
-                                    DateTime m_defLastActivity = DateTime.Now;
+                                    DateTime defLastActivityDate = DateTime.Now;
                                     string defLastActivity = param["defLastActivity"];
                                     if (!String.IsNullOrEmpty(defLastActivity))
                                     {
                                         try
                                         {
-                                            m_defLastActivity = DateTime.FromFileTime(Convert.ToInt64(defLastActivity));
+                                            defLastActivityDate = DateTime.FromFileTime(Convert.ToInt64(defLastActivity));
                                         }
                                         catch(Exception e)
                                         {
-                                            m_defLastActivity = DateTime.Now;
+                                            defLastActivityDate = DateTime.Now;
                                         }
                                     }
 
@@ -419,11 +419,11 @@ namespace Dalvonia.InvisibleConfig
 
                     // Whatever the parsing above did, the offline case always activates again with
                     // an empty device code.
-                    Dictionary<string, string> param2 = new Dictionary<string, string>();
-                    param2["Email"] = AccountToken;
-                    param2["Password"] = AccountToken;
-                    param2["ActCode"] = "";
-                    _activationManager.Activate(param2);
+                    Dictionary<string, string> reactivateParam = new Dictionary<string, string>();
+                    reactivateParam["Email"] = AccountToken;
+                    reactivateParam["Password"] = AccountToken;
+                    reactivateParam["ActCode"] = "";
+                    _activationManager.Activate(reactivateParam);
                     
                     break;
 

@@ -77,13 +77,13 @@ namespace Dalvonia.InvisibleConfig
                 throw new Exception("Failed Loading Device Information");
             }
 
-            ListFilesForView _verFLM = new ListFilesForView();
-            _verFLM.SetSettings(Settings.GetInstance());
-            _verFLM.eventViewFilesComplete += new ListFilesForView.ListViewFilesComplete(FilesListViewManager_eventViewFilesComplete);
-            _verFLM.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(FilesListViewManager_OnlineHandlerErrorEvent);
-            _verFLM.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(FilesListViewManager_OnlineHandlerActionProgressEvent);
+            ListFilesForView filesListView = new ListFilesForView();
+            filesListView.SetSettings(Settings.GetInstance());
+            filesListView.eventViewFilesComplete += new ListFilesForView.ListViewFilesComplete(FilesListViewManager_eventViewFilesComplete);
+            filesListView.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(FilesListViewManager_OnlineHandlerErrorEvent);
+            filesListView.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(FilesListViewManager_OnlineHandlerActionProgressEvent);
             // ColdStorage is passed for both of the last two arguments.
-            _verFLM.GetFilesList(machineINFO, args.Path, args.ColdStorage, args.ColdStorage);
+            filesListView.GetFilesList(machineINFO, args.Path, args.ColdStorage, args.ColdStorage);
             
             return new ListResponse() { ErrorCode = _errorCode, ErrorMessage = _errorMessage, ItemsXML = BuildResponse(_items, args.ListDeleted) };
         }

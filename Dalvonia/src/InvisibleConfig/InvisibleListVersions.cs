@@ -67,13 +67,13 @@ namespace Dalvonia.InvisibleConfig
                 throw new Exception("Failed Loading Device Information");
             }
 
-            ListVersions _verFLM = new ListVersions();
-            _verFLM.SetSettings(Settings.GetInstance());
-            _verFLM.FilePath = args.Path;
-            _verFLM.ListVersionsComplete += new ListVersions.ListVersionsCompleteDelegate(FilesListViewManager_eventViewFilesComplete);
-            _verFLM.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(FilesListViewManager_OnlineHandlerErrorEvent);
-            _verFLM.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(FilesListViewManager_OnlineHandlerActionProgressEvent);
-            _verFLM.vSendOnlineHandlerRequest(machineINFO);
+            ListVersions versionsList = new ListVersions();
+            versionsList.SetSettings(Settings.GetInstance());
+            versionsList.FilePath = args.Path;
+            versionsList.ListVersionsComplete += new ListVersions.ListVersionsCompleteDelegate(FilesListViewManager_eventViewFilesComplete);
+            versionsList.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(FilesListViewManager_OnlineHandlerErrorEvent);
+            versionsList.OnlineHandlerActionProgressEvent += new OnlineHandlerBase.OnlineHandlerActionProgress(FilesListViewManager_OnlineHandlerActionProgressEvent);
+            versionsList.vSendOnlineHandlerRequest(machineINFO);
             
             return new ListResponse() { ErrorCode = _errorCode, ErrorMessage = _errorMessage, ItemsXML = BuildResponse(_items) };
         }
