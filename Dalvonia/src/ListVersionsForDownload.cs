@@ -158,7 +158,6 @@ namespace Dalvonia
                 _settingsDoc = xDocCreateSettingsXMLforOMCall(thisSettings, false, false);
             // Rebuilt on every call so the action XML picks up the current _Index, _MarkerID,
             // _ListfilesRequest and skip list.
-            _ActionsDocs = null;
             _ActionsDocs = new XmlDocument[2] { _settingsDoc, xDocCreateListFilesDownloadActionXML(oMachineInfo, isFolder) };
             oBririRo.vPrepareActions(_ActionsDocs, true);
         }
@@ -173,7 +172,6 @@ namespace Dalvonia
                 throw new Exception("Invalid settings");
             if (_settingsDoc == null)
                 _settingsDoc = xDocCreateSettingsXMLforOMCall(thisSettings, false, false);
-            _ActionsDocs = null;
             _ActionsDocs = new XmlDocument[2] { _settingsDoc, xDocCreateColdStorageStartXML(oMachineInfo, isFolder) };
             oBririRo.vPrepareActions(_ActionsDocs, true);
         }
@@ -1049,7 +1047,7 @@ namespace Dalvonia
                             continue;
                     }
                     {
-                        string path = "" + item.Key;
+                        string path = item.Key;
                         bool isMac = (_RestoreWorker.GetMachineInfo().Flags & MachineInfo.FlagsNumbers.IsMac) == MachineInfo.FlagsNumbers.IsMac;
                         if (!item.Value) //the parameter in the dictionary
                         {

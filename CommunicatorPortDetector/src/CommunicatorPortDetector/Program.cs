@@ -76,7 +76,6 @@ namespace CommunicatorPortDetector
         static int FindFreeTcpPort(int startPort)
         {
             int newPort = -1;
-            IPAddress localAddr = IPAddress.Parse("127.0.0.1");
 
             while (newPort == -1)
             {

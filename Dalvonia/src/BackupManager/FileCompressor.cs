@@ -521,7 +521,7 @@ namespace Dalvonia.BackupManager
                         // For example, 0x80070070 & 0xFFFF = 0x70. 39 is ERROR_HANDLE_DISK_FULL
                         // and 0x70 (112) is ERROR_DISK_FULL.
                         long hr = System.Runtime.InteropServices.Marshal.GetHRForException(IOEx) & ((1 << 16) - 1);
-                        if ((hr == (long)39) || (hr == (long)0x70))
+                        if ((hr == 39) || (hr == 0x70))
                         {
                             CoreStaticMembers.ologger.LogToFile("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!   Exception while Copying File: " + fsiSourceFile.FullName + "    Disk Full Exception !!!!!!!!!!!!!!!!!!!!!!!!!!", GenieLog.LogActionStatus.Error, GenieLog.LogActionType.ERROR);
 
@@ -970,7 +970,7 @@ namespace Dalvonia.BackupManager
                     catch (System.IO.IOException IOEx)
                     {
                         long hr = System.Runtime.InteropServices.Marshal.GetHRForException(IOEx) & ((1 << 16) - 1);
-                        if ((hr == (long)39) || (hr == (long)0x70))
+                        if ((hr == 39) || (hr == 0x70))
                         {
                             CoreStaticMembers.ologger.LogToFile("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!   Exception while Copying File: " + fsiSourceFile.FullName + "    Disk Full Exception !!!!!!!!!!!!!!!!!!!!!!!!!!", GenieLog.LogActionStatus.Error, GenieLog.LogActionType.ERROR);
 
@@ -1382,7 +1382,7 @@ namespace Dalvonia.BackupManager
                     catch (System.IO.IOException IOEx)
                     {
                         long hr = System.Runtime.InteropServices.Marshal.GetHRForException(IOEx) & ((1 << 16) - 1);
-                        if ((hr == (long)39) || (hr == (long)0x70))
+                        if ((hr == 39) || (hr == 0x70))
                         {
                             CoreStaticMembers.ologger.LogToFile("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!   Exception while Copying File: " + fsiFile.FullName + "    Disk Full Exception !!!!!!!!!!!!!!!!!!!!!!!!!!", GenieLog.LogActionStatus.Error, GenieLog.LogActionType.ERROR);
 
@@ -1794,7 +1794,7 @@ namespace Dalvonia.BackupManager
                     catch (System.IO.IOException IOEx)
                     {
                         long hr = System.Runtime.InteropServices.Marshal.GetHRForException(IOEx) & ((1 << 16) - 1);
-                        if ((hr == (long)39) || (hr == (long)0x70))
+                        if ((hr == 39) || (hr == 0x70))
                         {
                             CoreStaticMembers.ologger.LogToFile("!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!!   Exception while Copying File: " + fsiSourceFile.FullName + "    Disk Full Exception !!!!!!!!!!!!!!!!!!!!!!!!!!", GenieLog.LogActionStatus.Error, GenieLog.LogActionType.ERROR);
 
@@ -2109,8 +2109,8 @@ namespace Dalvonia.BackupManager
                 nCopyBufferSize = Convert.ToInt32(xdocSettings.SelectSingleNode("Root/Settings/CopyBufferSize").InnerText);
                 sDestinationFolderPath = xdocSettings.SelectSingleNode("Root/Settings/DestinationFolderPath").InnerText;
                 // Only the exact text "True" counts as true. "true" or "1" read as false.
-                bPreserveSourceFileName = xdocSettings.SelectSingleNode("Root/Settings/PreserveSourceFileName").InnerText == "True" ? true : false;
-                bIsEncrypted = xdocSettings.SelectSingleNode("Root/Settings/IsEncrypted").InnerText == "True" ? true : false;
+                bPreserveSourceFileName = xdocSettings.SelectSingleNode("Root/Settings/PreserveSourceFileName").InnerText == "True";
+                bIsEncrypted = xdocSettings.SelectSingleNode("Root/Settings/IsEncrypted").InnerText == "True";
                 nCompressionLevel = Convert.ToInt32(xdocSettings.SelectSingleNode("Root/Settings/CompressionLevel").InnerText);
                 sEncryptionPassWord = xdocSettings.SelectSingleNode("Root/Settings/EncryptionPassWord").InnerText;
                 // Replaces the 500 MB default with the configured byte count.

@@ -474,7 +474,7 @@ namespace Dalvonia.DataXMlHandler
                         }
                         else
                         {
-                            excluded = (node.Attributes["exclude"].Value == "1" ? true : false);
+                            excluded = (node.Attributes["exclude"].Value == "1");
                         }
 
                         string path = node.Attributes["path"].Value;
@@ -574,7 +574,7 @@ namespace Dalvonia.DataXMlHandler
                 {
                     GlobalRuleObj AERule = new GlobalRuleObj();
 
-                    string path = node.Attributes["path"].Value.ToString();
+                    string path = node.Attributes["path"].Value;
                     if (string.IsNullOrEmpty(path))
                         continue;
 
@@ -586,17 +586,17 @@ namespace Dalvonia.DataXMlHandler
                     }
                     AERule.Path = path;
                     if (node.Attributes["includeSub"] != null)
-                        AERule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1;
+                        AERule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value) == 1;
                     else
                         AERule.IncludeSubDir = false;
                     // Type 0 means include and any other number means exclude. A missing type
                     // attribute throws and stops this method.
-                    AERule.RuleType = (Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.Include : Scanner.ExcludeRule.Exclude);
+                    AERule.RuleType = (Convert.ToInt32(node.Attributes["type"].Value) == 0 ? Scanner.ExcludeRule.Include : Scanner.ExcludeRule.Exclude);
 
                     try
                     {
-                        if (node.Attributes["mask"] != null && !string.IsNullOrEmpty(node.Attributes["mask"].Value.ToString()))
-                            AERule.UpdateMask(node.Attributes["mask"].Value.ToString(), false);
+                        if (node.Attributes["mask"] != null && !string.IsNullOrEmpty(node.Attributes["mask"].Value))
+                            AERule.UpdateMask(node.Attributes["mask"].Value, false);
                     }
                     catch { }
 
@@ -615,21 +615,21 @@ namespace Dalvonia.DataXMlHandler
 
                     // Paths from the extended file are used as written, with no volume path
                     // conversion.
-                    string path = node.Attributes["path"].Value.ToString();
+                    string path = node.Attributes["path"].Value;
                     if (string.IsNullOrEmpty(path))
                         continue;
 
                     AERule.Path = path;
                     if (node.Attributes["includeSub"] != null)
-                        AERule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1;
+                        AERule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value) == 1;
                     else
                         AERule.IncludeSubDir = false;
-                    AERule.RuleType = (Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.Include : Scanner.ExcludeRule.Exclude);
+                    AERule.RuleType = (Convert.ToInt32(node.Attributes["type"].Value) == 0 ? Scanner.ExcludeRule.Include : Scanner.ExcludeRule.Exclude);
 
                     try
                     {
-                        if (node.Attributes["mask"] != null && !string.IsNullOrEmpty(node.Attributes["mask"].Value.ToString()))
-                            AERule.UpdateMask(node.Attributes["mask"].Value.ToString(), false);
+                        if (node.Attributes["mask"] != null && !string.IsNullOrEmpty(node.Attributes["mask"].Value))
+                            AERule.UpdateMask(node.Attributes["mask"].Value, false);
                     }
                     catch { }
 
@@ -650,26 +650,26 @@ namespace Dalvonia.DataXMlHandler
                     DateTime _Time = DateTime.MinValue;
 
 
-                    string path = node.Attributes["Path"].Value.ToString();
+                    string path = node.Attributes["Path"].Value;
                     // A bad Size or Date leaves the earlier values and skips the rest of the
                     // attribute reads. The filter is still added.
                     try
                     {
                         if (node.Attributes["Mask"] != null)
-                            _Mask = node.Attributes["Mask"].Value.ToString();
+                            _Mask = node.Attributes["Mask"].Value;
 
                         if (node.Attributes["MaskType"] != null)
-                            _MaskType = node.Attributes["MaskType"].Value.ToString();
+                            _MaskType = node.Attributes["MaskType"].Value;
 
                         if (node.Attributes["isRegEx"] != null)
-                            _isRegEx = (node.Attributes["isRegEx"].Value.ToString() != "0");
+                            _isRegEx = (node.Attributes["isRegEx"].Value != "0");
 
                         // A value of "0" for Size or Date means no limit.
                         if (node.Attributes["Size"] != null && node.Attributes["Size"].Value != "0")
-                            _Size = node.Attributes["Size"].Value.ToString();
+                            _Size = node.Attributes["Size"].Value;
 
                         if (node.Attributes["Date"] != null && node.Attributes["Date"].Value != "0")
-                            _Time = DateTime.FromFileTime(long.Parse(node.Attributes["Date"].Value.ToString()));
+                            _Time = DateTime.FromFileTime(long.Parse(node.Attributes["Date"].Value));
                     }
                     catch { }
 
@@ -712,7 +712,7 @@ namespace Dalvonia.DataXMlHandler
             {
                 GlobalRuleObj AERule = new GlobalRuleObj();
 
-                string path = oSettings._Configurations.HybridBackupFolder; ;
+                string path = oSettings._Configurations.HybridBackupFolder;
                 AERule.Path = path;
                 AERule.IncludeSubDir = true;
                 AERule.RuleType = Scanner.ExcludeRule.Exclude;
@@ -724,7 +724,7 @@ namespace Dalvonia.DataXMlHandler
             {
                 GlobalRuleObj AERule = new GlobalRuleObj();
 
-                string path = oSettings._Configurations.CacheFolder; ;
+                string path = oSettings._Configurations.CacheFolder;
                 // Drops the last path part so the cache folder's parent is excluded. For example
                 // "/x/cache" gives "/x".
                 path = path.Remove(path.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
@@ -816,7 +816,7 @@ namespace Dalvonia.DataXMlHandler
                     {
                         List<string> eCol = new List<string>(10);
                         List<string> iCol = new List<string>(10);
-                        ritem.QueryExcludedExtensions(ref eCol); ;
+                        ritem.QueryExcludedExtensions(ref eCol);
                         ritem.QueryIncludedExtensions(ref iCol);
 
                         // All Extensions Include flag check
@@ -825,7 +825,7 @@ namespace Dalvonia.DataXMlHandler
                             InclAllExtLst.Add(loc);
                         }
 
-                        SearchDir sdr = null; ;
+                        SearchDir sdr = null;
                         if (m_searchDirectories.TryGetValue(loc, out sdr))
                         {
                             sdr.AddExcludedExtensions(ref eCol);

@@ -335,8 +335,7 @@ namespace Dalvonia.InvisibleConfig
             Dictionary<string, int> data = new Dictionary<string, int>();
             foreach (DalvoniaDataManager.DalvoniaData dataType in Enum.GetValues(typeof(DalvoniaDataManager.DalvoniaData)))
             {
-                DalvoniaDataManager.DalvoniaData samartSelections = DSObj.InstantSmartSelections;
-                int dataVal = (dataType & samartSelections) == (dataType) ? (int)1 : (int)0;
+                int dataVal = (dataType & DSObj.InstantSmartSelections) == dataType ? 1 : 0;
                 switch (dataType)
                 {
                     case DalvoniaDataManager.DalvoniaData.Desktop:

@@ -12,7 +12,7 @@ namespace Dalvonia.InvisibleConfig
     public class InvisibleListFiles
     {
         List<ListFilesForView.FileInfoItem> _items = null;
-        DalvoniaErrorCodes _errorCode = 0;
+        DalvoniaErrorCodes _errorCode = DalvoniaErrorCodes.NoError;
         string _errorMessage = "";
 
         public class ListResponse
@@ -44,7 +44,7 @@ namespace Dalvonia.InvisibleConfig
             ListPathObject listObj = new ListPathObject();
             // Trailing slashes are stripped, so "a/b//" becomes "a/b", and a doubled "//" inside
             // the path collapses to one. A path made only of slashes becomes empty.
-            listObj.Path = pathNode.InnerText.TrimEnd('/').TrimEnd('\\').Replace("//", "/"); ;
+            listObj.Path = pathNode.InnerText.TrimEnd('/').TrimEnd('\\').Replace("//", "/");
 
             XmlNode coldStorageNode = doc.SelectSingleNode("root/list/cold_storage");
             listObj.ColdStorage = (coldStorageNode != null && coldStorageNode.InnerText == "1");

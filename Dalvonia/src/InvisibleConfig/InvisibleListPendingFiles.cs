@@ -82,13 +82,12 @@ namespace Dalvonia.InvisibleConfig
             List<PendingViewItem> pendingItems = _backupManager.lstGetPendingFilesListWithMarker(_pendingQuery.Query, 
                                                                            _pendingQuery.Marker, _pendingQuery.Limit, out marker,
                                                                            out isThereMore);
-            ListResponse resp = new ListResponse()
+            return new ListResponse()
             {
                 ErrorCode = _errorCode,
                 ErrorMessage = _errorMessage,
                 ItemsXML = BuildResponse(pendingItems, marker, isThereMore)
             };
-            return resp;
         }
 
         private string BuildResponse(IEnumerable<PendingViewItem> items, long lastMarker, bool IsThereMore)

@@ -12,7 +12,7 @@ namespace Dalvonia.InvisibleConfig
     public class InvisibleListVersions
     {
         List<RestoreVersionInfo> _items = null;
-        DalvoniaErrorCodes _errorCode = 0;
+        DalvoniaErrorCodes _errorCode = DalvoniaErrorCodes.NoError;
         string _errorMessage = "";
 
         public class ListResponse
@@ -41,7 +41,7 @@ namespace Dalvonia.InvisibleConfig
                 return null;//bad request
 
             ListVersionObject obj = new ListVersionObject();
-            obj.Path = pathNode.InnerText.TrimEnd('/').TrimEnd('\\').Replace("//", "/"); ;
+            obj.Path = pathNode.InnerText.TrimEnd('/').TrimEnd('\\').Replace("//", "/");
 
             return obj;
         }
